@@ -1,0 +1,540 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Text;
+using System.Xml.Linq;
+using System.Xml.XPath;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Crypto;
+using OpenSSL.Core;
+using OpenSSL.Crypto;
+using OpenSSL.X509;
+using System.Xml.Schema;
+using System.Security.Cryptography;
+using Org.BouncyCastle.Math;
+
+namespace DocasneUloziskoHlasov
+{
+    class Program
+    {
+        private static string voteInputSchemaFile;
+        private static string voteDecryptedSchemaFile;
+        private static string voteDecryptedWithTimeStampSchemaFile;
+        private static int totalSisCertificateNumber;
+        private static string caRootCertPublicKeyFile;
+        private static string activeCertPass;
+        private static string temporaryCertificateFile;
+        private static string configFile = "duhConfig.xml";
+
+        private static int[] activeCertificatesSN;
+        private static CryptoKey temporaryCertificate;
+        private static CryptoKey caRootCertPublicKey;
+        private static XDocument voteInputSchema;
+        private static XDocument voteDecryptedSchema;
+        private static XDocument voteDecryptedWithTimeStampSchema;
+
+        //vrati nahodny subor s definovanou priponou zo zadaneho adresara
+        private static string getRandomFile(string path, string extension)
+        {
+            string randomFileName = null;
+
+            if (!String.IsNullOrEmpty(path))
+            {
+                try
+                {
+                    DirectoryInfo directory = new DirectoryInfo(path);
+                    IEnumerable<FileInfo> files = directory.GetFiles("*.*").Where(f => f.Extension.ToLower() == extension);
+                    SecureRandom random = new SecureRandom();
+                    randomFileName = files.ElementAt(random.Next(0, files.Count())).FullName;
+                }
+                catch
+                {
+
+                }
+            }
+            return randomFileName;
+        }
+
+        public static BigInteger opensslBigToBigInteger(string opensslInt)
+        {
+            try
+            {
+                string temp = opensslInt.Replace(":", "");
+                temp = temp.Replace("\\s+", "");
+                return new BigInteger(temp, 16);
+            }
+            catch
+            {
+                return null;
+            }
+         }
+
+        //dekodovanie obalku s hlasom
+        private static XDocument decipherVote(XDocument vote, CryptoKey cert)
+        {
+            byte[] votersInputData = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotThirdEnvelope/voteBallotEncrypted").Value);
+            byte[] encryptedKeyWithInitVector = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotThirdEnvelope/voteBallotEncryptionKey").Value);
+
+            try
+            {
+                OpenSSL.Crypto.RSA rsa = cert.GetRSA();
+
+                byte[] decKeyWithInitVector = rsa.PrivateDecrypt(encryptedKeyWithInitVector, OpenSSL.Crypto.RSA.Padding.OAEP);
+                CipherContext ctxAes = new CipherContext(Cipher.AES_256_CBC);
+
+                byte[] initVector = new byte[8];
+                Buffer.BlockCopy(decKeyWithInitVector, 0, initVector, 0, 8);
+                byte[] decKey = new byte[256];
+                Buffer.BlockCopy(decKeyWithInitVector, 8, decKey, 0, 256);
+
+                byte[] decryptedVote = ctxAes.Decrypt(votersInputData, decKey, initVector);
+
+                XDocument cipheredVote = XDocument.Parse(Encoding.ASCII.GetString(decryptedVote));
+                if (!Validate_XML(cipheredVote, voteDecryptedSchema))
+                    return null;
+
+                cipheredVote.Root.LastNode.AddAfterSelf(vote.XPathSelectElement("/voteBallotThirdEnvelope/timestamp"));
+                return cipheredVote;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        //overenie pravosti ceritifkatu
+        private static bool verifyCertificate(X509Certificate inputCert)
+        {
+            return inputCert.Verify(caRootCertPublicKey);
+        }
+
+        //overenie casovej peciatky
+        private static bool verifyTimestamp(XDocument vote)
+        {
+            return true;
+        }
+
+        //overenie neporusenosti obalku s presunovanym hlasom
+        private static bool verifyVote(XDocument vote)
+        {
+            X509Certificate voterInputCert;
+            BIO cert = BIO.MemoryBuffer();
+
+            cert.Write(Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/voterSignCertificate").Value));
+            try
+            {
+                voterInputCert = X509Certificate.FromDER(cert);
+            }
+            catch
+            {
+                return false;
+            }
+
+            if (!verifyCertificate(voterInputCert))
+                return false;
+
+            if (!verifyTimestamp(vote))
+                return false;
+
+            try
+            {
+                OpenSSL.Crypto.RSA rsa = voterInputCert.PublicKey.GetRSA();
+
+                //digitalny podpis 2. obalky doruceny od volica
+                byte[] signature = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallotSignature").Value);
+                //hlasovaci listok 2. obalky
+                byte[] voteBallot = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Value);
+
+                RsaKeyParameters rsaKeyParameters = new RsaKeyParameters(false, opensslBigToBigInteger(rsa.PublicModulus.ToString()), opensslBigToBigInteger(rsa.PublicExponent.ToString()));
+
+                PssSigner signer = new PssSigner(new RsaEngine(), new Sha512Digest());
+                signer.Init(false, rsaKeyParameters);
+                signer.BlockUpdate(voteBallot, 0, voteBallot.Length);
+
+                //overenie platnosti podpisu pomocou verejneho klucu
+                if (!signer.VerifySignature(signature))
+                    return false;
+            }
+            catch
+            {
+                return false;
+            }
+            return true;
+        }
+
+        //vrati true, ak je validovaney subor vo formate xml a splna danu schemu
+        public static bool Validate_XML(XDocument validated_xml, XDocument xsd_schema)
+        {
+            Boolean return_var = true;
+            try
+            {
+                XmlSchemaSet sc = new XmlSchemaSet();
+                sc.Add(null, System.Xml.XmlReader.Create(new StringReader(xsd_schema.ToString())));
+                validated_xml.Validate(sc, null, true);
+            }
+            catch
+            {
+                return_var = false;
+            }
+            return return_var;
+        }
+
+        static void Main(string[] args)
+        {
+            Console.WriteLine("Docasne Ulozisko Hlasov (DUH)");
+
+            try
+            {
+                XDocument duhConfigXMLDoc = XDocument.Load(configFile);
+
+                voteDecryptedSchemaFile = duhConfigXMLDoc.XPathSelectElement("/duhConfig/voteDecryptedSchemaFile").Value.Trim();
+                voteDecryptedWithTimeStampSchemaFile = duhConfigXMLDoc.XPathSelectElement("/duhConfig/voteDecryptedWithTimeStampSchemaFile").Value.Trim();
+                voteInputSchemaFile = duhConfigXMLDoc.XPathSelectElement("/duhConfig/voteInputSchemaFile").Value.Trim();
+                totalSisCertificateNumber = int.Parse(duhConfigXMLDoc.XPathSelectElement("/duhConfig/totalSisCertificateNumber").Value.Trim());
+
+                caRootCertPublicKeyFile = duhConfigXMLDoc.XPathSelectElement("/duhConfig/caRootCertPublicKeyFile").Value.Trim();
+
+                //priradim poradie aktualne posledneho certifikatu z adresara Certs
+                temporaryCertificateFile = "Certs/" + totalSisCertificateNumber + ".pem";
+            }
+            catch
+            {
+                Console.WriteLine("Chyba: Poskodeny alebo neexistujuci konfiguracny subor scsConfig.xml");
+                return;
+            }
+
+            if (args.Length > 0)
+            {
+                try
+                {
+                    caRootCertPublicKey = X509Certificate.FromDER(BIO.File(caRootCertPublicKeyFile, "r")).PublicKey;
+                }
+                catch
+                {
+                    Console.WriteLine("Chyba: Neplatny alebo neexistujuci korenovy certifikat");
+                    return;
+                }
+
+
+                //pomocou casovej peciatky urci ktore DOH uz pouzivajuci TOSS nemozu prijmat
+                if (args[0] == "--zmena-certifikatu" || args[0] == "-z")
+                {
+                    //kontroly vstupu
+                    if (args.Length < 2 || args[1] == null)
+                    {
+                        Console.WriteLine("Chybny parameter\n\nDostupne parametre:\n --zmena-certifikatu (-z) <heslo aktualneho certifikatu SiS>\n --prenos-na-scs (-p)");
+                        return;
+                    }
+
+                    activeCertPass = args[1];
+                    try
+                    {
+                        temporaryCertificate = CryptoKey.FromPrivateKey(BIO.File(temporaryCertificateFile, "r"), activeCertPass);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neplatny alebo neexistujuci aktualny certifikat SiS");
+                        return;
+                    }
+
+
+                    activeCertificatesSN = new int[totalSisCertificateNumber];
+                    //ziskanie cisiel sériových rad vseky aktivnych certifikatov TOSS
+                    try
+                    {
+                        for (int i = totalSisCertificateNumber; i > 0; i--)
+                        {
+                            X509Certificate CertInFile = X509Certificate.FromDER(BIO.File("Certs/" + i + ".der", "r"));
+                            activeCertificatesSN[totalSisCertificateNumber - i] = CertInFile.SerialNumber;
+                        }
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neboli najdene vsetky certifikaty SiS");
+                        return;
+                    }
+
+                    string incomingVotesDir = "IncomingVotes/";
+                    //nahratie schemy 3. obalky, 2. obalky a 2. obalky s casovou peciatkou
+                    try
+                    {
+                        voteInputSchema = XDocument.Load(voteInputSchemaFile);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neplatna XML schema pre 3. obalku s casovou peciatkou");
+                        return;
+                    }
+
+                    try
+                    {
+                        voteDecryptedSchema = XDocument.Load(voteDecryptedSchemaFile);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neplatna XML schema pre 2. obalku");
+                        return;
+                    }
+                    try
+                    {
+                        voteDecryptedWithTimeStampSchema = XDocument.Load(voteDecryptedWithTimeStampSchemaFile);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neplatna XML schema pre 2. obalku s casovou peciatkou");
+                        return;
+                    }
+
+                    DirectoryInfo incomingDirInfo = new DirectoryInfo(incomingVotesDir);
+                    int incomingDirFileCount = incomingDirInfo.GetFileSystemInfos("*.xml").Length;
+
+                    XDocument decryptedVote = null;
+                    SHA512 sha = SHA512.Create();
+
+                    for (int i = 0; i < incomingDirFileCount; i++)
+                    {
+                        string randomFilePath = getRandomFile(incomingVotesDir, ".xml");
+                        string vote3SNStr;
+                        try
+                        {
+                            decryptedVote = XDocument.Parse(File.ReadAllText(randomFilePath));
+                            if (!Validate_XML(decryptedVote, voteInputSchema))
+                                continue;
+
+                            vote3SNStr = decryptedVote.XPathSelectElement("/voteBallotThirdEnvelope/temporaryTOSSCertificateSerialNumber").Value;
+                        }
+                        catch
+                        {
+                            vote3SNStr = "-1";
+                        }
+
+                        try
+                        {
+                            if (int.Parse(vote3SNStr) == activeCertificatesSN[0])
+                            {
+                                XElement timeStamp = decryptedVote.XPathSelectElement("/timestampType");
+                                decryptedVote = decipherVote(decryptedVote, temporaryCertificate);
+
+
+                                if (!Validate_XML(decryptedVote, voteDecryptedWithTimeStampSchema))
+                                {
+                                    string vote2rejectedFileName = "votesForTransfer/falseVotesTimestampList.toss";
+                                    File.AppendAllText(vote2rejectedFileName, (timeStamp.XPathSelectElement("//serialNumber").Value + " " +
+                                                        timeStamp.XPathSelectElement("//dataHash").Value + " " + timeStamp.XPathSelectElement("//dateTime").Value + "\n"));
+                                    continue;
+                                }
+
+                                if (verifyVote(decryptedVote))
+                                {
+                                    string timestampSerialNumber = decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/serialNumber").Value;
+
+                                    byte[] certerino = Convert.FromBase64String(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voterSignCertificate").Value);
+                                    BIO certerinoBIO = BIO.MemoryBuffer();
+                                    certerinoBIO.Write(certerino);
+                                    X509Certificate cert = X509Certificate.FromDER(certerinoBIO);
+                                    string cisloVolicaSn = cert.SerialNumber.ToString();
+
+
+                                    string voteBallotFileName = "VotesStorage/" + cisloVolicaSn + ".tsl";
+
+                                    File.AppendAllText(voteBallotFileName, (Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Value)))) + " " + timestampSerialNumber + " " + i.ToString() + "\n");
+
+                                    // ulozim 2. obalku s casovou peciatkou a presuniem 3. obalku
+                                    string fullDecryptedVoteFileName = "VotesStorage/" + i.ToString() + ".xml";
+                                    decryptedVote.Save(fullDecryptedVoteFileName);
+                                    File.Delete(randomFilePath);
+                                }
+                                else
+                                {
+                                    string fullNoStampVoteFileName = "InvalidVotesForTransfer/" + i.ToString() + ".xml";
+                                    decryptedVote.Save(fullNoStampVoteFileName);
+                                    File.Delete(randomFilePath);
+                                }
+                            }
+                            else
+                            {
+                                if (activeCertificatesSN.Contains(int.Parse(vote3SNStr)))
+                                {
+                                    File.Move(randomFilePath, incomingVotesDir + "WaitForNextRound/" + randomFilePath.Substring(randomFilePath.LastIndexOf('\\') + 1));
+                                }
+                                else
+                                {
+                                    File.Move(randomFilePath, "InvalidVotesForTransfer/" + randomFilePath.Substring(randomFilePath.LastIndexOf('\\') + 1));
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+
+
+                    try
+                    {
+                        XDocument xmlElTmp = XDocument.Load(configFile);
+                        xmlElTmp.XPathSelectElement("/duhConfig/totalSisCertificateNumber").Value = (totalSisCertificateNumber - 1).ToString();
+                        xmlElTmp.Save(configFile);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Upozornenie: Nie je mozne zmenit polozku totalSisCertificateNumber v duhConfig.xml. Zmenu je potrebne vykonat rucne.");
+                    }
+
+                    //move files from <incoming vote dir>/WaitForNextRound to <incoming vote dir>
+
+                    DirectoryInfo waitForNextRoundDirInfo = new DirectoryInfo(incomingVotesDir + "WaitForNextRound/");
+                    FileInfo[] waitForNextRoundDirFileInfoList = waitForNextRoundDirInfo.GetFiles();
+
+                    foreach (FileInfo fi in waitForNextRoundDirFileInfoList)
+                    {
+                        fi.MoveTo(fi.Directory.Parent.FullName + "/" + fi.Name);
+                    }
+
+
+
+                }
+                else if (args[0] == "--prenos-na-scs" || args[0] == "-p")
+                {
+                    //nahratie schemy pre hlasy s casovou peciatkou
+                    try
+                    {
+                        voteDecryptedWithTimeStampSchema = XDocument.Load(voteDecryptedWithTimeStampSchemaFile);
+                    }
+                    catch
+                    {
+                        Console.WriteLine("Chyba: Neplatna XML schema pre 2. obalku s casovou peciatkou");
+                        return;
+                    }
+
+                    string tempSubmissionDir = "VotesStorage/";
+                    string validVotesDir = "VotesForTransfer/";
+                    string invalidVotesDir = "InvalidVotesForTransfer/";
+                    DateTime t = DateTime.UtcNow;
+
+                    DirectoryInfo tempSubmissionDirInfo = new DirectoryInfo(tempSubmissionDir);
+                    int tempSubmissionDirFileCount = tempSubmissionDirInfo.GetFileSystemInfos("*.tsl").Length;
+
+                    for (int i = 0; i < tempSubmissionDirFileCount; i++)
+                    {
+                        string randomFilePath = getRandomFile(tempSubmissionDir, ".tsl");
+
+                        try
+                        {
+                            string[] allVotes = File.ReadAllLines(randomFilePath, Encoding.ASCII);
+                            Array.Sort(allVotes);
+                            
+                            //najnovsi podpisany hlas od jedneho volica
+                            string tempHash = "";
+                            string currentHash = "";
+                            int prevFileSN = Int32.MaxValue;
+                            int fileSN = -1;
+                            int prevFileID = -1;
+                            int fileID = -1; 
+                            int finalFileSN = Int32.MaxValue;
+                            int finalFileID = -1;
+
+
+                            foreach (string vote in allVotes)
+                            {
+                                tempHash = currentHash;
+                                currentHash = vote.Substring(0, 88);
+                                fileSN = Int32.Parse(vote.Substring((vote.IndexOf(' ') + 1), (vote.LastIndexOf(' ') - vote.IndexOf(' ') - 1)));
+                                fileID = Int32.Parse(vote.Substring(vote.LastIndexOf(' ') + 1));
+
+                                if (currentHash == tempHash)
+                                {
+                                    if (fileSN > prevFileSN)
+                                        continue;
+
+                                    prevFileSN = fileSN;
+                                    prevFileID = fileID;
+                                }
+                                else
+                                {
+                                    if (prevFileSN > finalFileSN)
+                                        continue;
+
+                                    finalFileSN = prevFileSN;
+                                    finalFileID = prevFileID;
+                                    prevFileSN = fileSN;
+                                    prevFileID = fileID;
+                                }
+                            }
+
+                            if (prevFileSN <= finalFileSN)
+                            {
+                                finalFileSN = prevFileSN;
+                                finalFileID = prevFileID;
+                            }
+                            string currentVoteSCSFule = tempSubmissionDir + finalFileID.ToString() + ".xml";
+
+                            try
+                            {
+                                XDocument finaleVote = XDocument.Load(currentVoteSCSFule);
+                                if (!Validate_XML(finaleVote, voteDecryptedWithTimeStampSchema))
+                                    continue;
+
+                                finaleVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Save((validVotesDir + i.ToString() + ".xml"));
+                                File.Delete(tempSubmissionDir + finalFileID.ToString() + ".xml");
+                            }
+                            catch
+                            {
+                                try
+                                {
+                                    File.Delete(randomFilePath);
+                                }
+                                catch
+                                {
+                                    continue;
+                                }
+                                continue;
+                            }
+
+                            File.Delete(randomFilePath);
+                        }
+                        catch
+                        {
+                            continue;
+                        }
+
+                    }
+
+                    //move remaining votes into InvalidVotesForTransfer
+                    DirectoryInfo invalidVoteDirInfo = new DirectoryInfo(invalidVotesDir);
+                    int invalidVoteDirFileCount = invalidVoteDirInfo.GetFileSystemInfos("*.xml").Length;
+
+                    DirectoryInfo tempSubmissionDirInfo2 = new DirectoryInfo(tempSubmissionDir);
+                    int tempSubmissionDirFileCount2 = tempSubmissionDirInfo2.GetFileSystemInfos("*.xml").Length;
+
+                    for (int i = 0; i < tempSubmissionDirFileCount2; i++)
+                    {
+                        string randomFile = getRandomFile(tempSubmissionDir, ".xml");
+
+                        File.SetCreationTimeUtc(randomFile, t);
+                        File.SetLastAccessTimeUtc(randomFile, t);
+                        File.SetLastWriteTimeUtc(randomFile, t);
+                        File.Move(randomFile, invalidVotesDir + (invalidVoteDirFileCount + i).ToString() + ".xml");
+                    }
+
+                    Directory.Delete(tempSubmissionDir, true);
+                    Directory.CreateDirectory(tempSubmissionDir);
+                }
+                else
+                {
+                    Console.WriteLine("Neznamy parameter\n\nDostupne parametre:\n --zmena-certifikatu (-z) <heslo aktualneho certifikatu SiS>\n --prenos-na-scs (-p)");
+                    return;
+                }
+            }
+            else
+            {
+                Console.WriteLine("Nezadany parameter\n\nDostupne parametre:\n --zmena-certifikatu (-z) <heslo aktualneho certifikatu SiS>\n --prenos-na-scs (-p)");
+                return;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TimeStampServer
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+
+            Server server = new Server();
+
+        }
+    }
+}
