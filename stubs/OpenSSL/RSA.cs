@@ -1,0 +1,40 @@
+// Stand-in for OpenSSL.NET's RSA (OpenSSL.NET is not served here): key parts and OAEP encryption through BouncyCastle.
+using OpenSSL.Core;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+
+namespace OpenSSL.Crypto
+{
+    public class RSA
+    {
+        public enum Padding { OAEP }
+
+        private readonly RsaKeyParameters publicKey;
+        private readonly RsaPrivateCrtKeyParameters privateKey;
+
+        internal RSA(RsaKeyParameters publicKey, RsaPrivateCrtKeyParameters privateKey)
+        {
+            this.publicKey = publicKey;
+            this.privateKey = privateKey;
+        }
+
+        public BigNumber PublicModulus { get { return new BigNumber(publicKey.Modulus); } }
+        public BigNumber PublicExponent { get { return new BigNumber(publicKey.Exponent); } }
+        public BigNumber PrivateExponent { get { return new BigNumber(privateKey.Exponent); } }
+
+        public byte[] PublicEncrypt(byte[] data, Padding padding)
+        {
+            OaepEncoding oaep = new OaepEncoding(new RsaEngine());
+            oaep.Init(true, publicKey);
+            return oaep.ProcessBlock(data, 0, data.Length);
+        }
+
+        public byte[] PrivateDecrypt(byte[] data, Padding padding)
+        {
+            OaepEncoding oaep = new OaepEncoding(new RsaEngine());
+            oaep.Init(false, privateKey);
+            return oaep.ProcessBlock(data, 0, data.Length);
+        }
+    }
+}
