@@ -116,6 +116,50 @@ namespace DocasneUloziskoHlasov
         //overenie casovej peciatky
         private static bool verifyTimestamp(XDocument vote)
         {
+            X509Certificate timestampCert;
+            BIO cert = BIO.MemoryBuffer();
+
+            try
+            {
+                cert.Write(Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/certificate").Value));
+                timestampCert = X509Certificate.FromDER(cert);
+            }
+            catch
+            {
+                return false;
+            }
+
+            if (!verifyCertificate(timestampCert))
+                return false;
+
+            try
+            {
+                OpenSSL.Crypto.RSA rsa = timestampCert.PublicKey.GetRSA();
+
+                //casova peciatka je podpisana cez seriove cislo, hash dat, cas a certifikat
+                byte[] serialNumber = Encoding.ASCII.GetBytes(vote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/serialNumber").Value);
+                byte[] dataHash = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/dataHash").Value);
+                byte[] dateTime = Encoding.ASCII.GetBytes(vote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/dateTime").Value);
+                byte[] certificate = timestampCert.DER;
+                byte[] signature = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/signature").Value);
+
+                RsaKeyParameters rsaKeyParameters = new RsaKeyParameters(false, opensslBigToBigInteger(rsa.PublicModulus.ToString()), opensslBigToBigInteger(rsa.PublicExponent.ToString()));
+
+                PssSigner signer = new PssSigner(new RsaEngine(), new Sha512Digest());
+                signer.Init(false, rsaKeyParameters);
+                signer.BlockUpdate(serialNumber, 0, serialNumber.Length);
+                signer.BlockUpdate(dataHash, 0, dataHash.Length);
+                signer.BlockUpdate(dateTime, 0, dateTime.Length);
+                signer.BlockUpdate(certificate, 0, certificate.Length);
+
+                //overenie platnosti podpisu pomocou verejneho klucu casovej peciatky
+                if (!signer.VerifySignature(signature))
+                    return false;
+            }
+            catch
+            {
+                return false;
+            }
             return true;
         }
 
@@ -204,7 +248,7 @@ namespace DocasneUloziskoHlasov
             }
             catch
             {
-                Console.WriteLine("Chyba: Poskodeny alebo neexistujuci konfiguracny subor scsConfig.xml");
+                Console.WriteLine("Chyba: Poskodeny alebo neexistujuci konfiguracny subor duhConfig.xml");
                 return;
             }
 
@@ -317,13 +361,13 @@ namespace DocasneUloziskoHlasov
                         {
                             if (int.Parse(vote3SNStr) == activeCertificatesSN[0])
                             {
-                                XElement timeStamp = decryptedVote.XPathSelectElement("/timestampType");
+                                XElement timeStamp = decryptedVote.XPathSelectElement("/voteBallotThirdEnvelope/timestamp");
                                 decryptedVote = decipherVote(decryptedVote, temporaryCertificate);
 
 
                                 if (!Validate_XML(decryptedVote, voteDecryptedWithTimeStampSchema))
                                 {
-                                    string vote2rejectedFileName = "votesForTransfer/falseVotesTimestampList.toss";
+                                    string vote2rejectedFileName = "VotesForTransfer/falseVotesTimestampList.toss";
                                     File.AppendAllText(vote2rejectedFileName, (timeStamp.XPathSelectElement("//serialNumber").Value + " " +
                                                         timeStamp.XPathSelectElement("//dataHash").Value + " " + timeStamp.XPathSelectElement("//dateTime").Value + "\n"));
                                     continue;
@@ -360,11 +404,11 @@ namespace DocasneUloziskoHlasov
                             {
                                 if (activeCertificatesSN.Contains(int.Parse(vote3SNStr)))
                                 {
-                                    File.Move(randomFilePath, incomingVotesDir + "WaitForNextRound/" + randomFilePath.Substring(randomFilePath.LastIndexOf('\\') + 1));
+                                    File.Move(randomFilePath, incomingVotesDir + "WaitForNextRound/" + Path.GetFileName(randomFilePath));
                                 }
                                 else
                                 {
-                                    File.Move(randomFilePath, "InvalidVotesForTransfer/" + randomFilePath.Substring(randomFilePath.LastIndexOf('\\') + 1));
+                                    File.Move(randomFilePath, "InvalidVotesForTransfer/" + Path.GetFileName(randomFilePath));
                                 }
                             }
                         }
