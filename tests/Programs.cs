@@ -26,13 +26,13 @@ public static class Programs
     {
         string target = Path.Combine(Path.GetTempPath(), "security-" + Guid.NewGuid().ToString("N"), folder);
         string source = Path.Combine(Root, folder);
+        Directory.CreateDirectory(target);
         foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
             if (!dir.Contains("/obj"))
                 Directory.CreateDirectory(target + dir.Substring(source.Length));
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             if (!file.Contains("/obj/"))
                 File.Copy(file, target + file.Substring(source.Length));
-        Directory.CreateDirectory(target);
         return target;
     }
 

@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Xunit;
+
+public class VotingApplicationTests : IClassFixture<Election>
+{
+    readonly Election election;
+
+    public VotingApplicationTests(Election election)
+    {
+        this.election = election;
+    }
+
+    [Fact]
+    public void AtStartTheCandidateListIsShownWithTheBlankVoteFirst()
+    {
+        using (var app = new VotingApp(election.App))
+        {
+            Assert.Equal(new[] { "Prázdny hlas", "Jana Kovacova", "Peter Horvath", "Martin Novak" },
+                ((ComboBox)app["candidateListSelector"]).Items.Cast<string>());
+            Assert.True(app["candidateListSelector"].Visible);
+        }
+    }
+
+    // Application.Exit ends Windows Forms for the whole domain, so the application starts in one of its own
+    static void StartOffline()
+    {
+        using (var app = new VotingApp((string)AppDomain.CurrentDomain.GetData("folder")))
+            AppDomain.CurrentDomain.SetData("seen", string.Join("\n", app.Messages) + "\nvisible: " + app.Form.Visible);
+    }
+
+    [Fact]
+    public void WithThePublishingServerDownTheApplicationSaysSoAndEnds()
+    {
+        string folder = Programs.Copy("006_VolebnaAplikacia");
+        string config = Path.Combine(folder, "vaConfig.xml");
+        File.WriteAllText(config, File.ReadAllText(config).Replace(":8080/", ":9/"));
+        AppDomain domain = AppDomain.CreateDomain("offline", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.SetData("folder", folder);
+        domain.DoCallBack(StartOffline);
+        Assert.Equal("Chyba: Publikačný server nie je dostupný.\nvisible: False", domain.GetData("seen"));
+        AppDomain.Unload(domain);
+    }
+
+    [Fact]
+    public void ANihIsGeneratedOrTypedToTwentyCharacters()
+    {
+        using (var app = new VotingApp(election.App))
+        {
+            app.Click("button1");
+            Assert.Equal(20, app["inputNIH"].Text.Length);
+            Assert.True(app["buttonCreateVote"].Visible);
+            app["inputNIH"].Text = "1234567890123456789";
+            Assert.False(app["buttonCreateVote"].Visible);
+            app["inputNIH"].Text += "0";
+            Assert.True(app["buttonCreateVote"].Visible);
+        }
+    }
+
+    [Fact]
+    public void AVoteIsCreatedInItsThirdEnvelope()
+    {
+        using (var app = new VotingApp(election.App))
+        {
+            app.Click("button1");
+            app.Click("buttonCreateVote", Path.Combine(election.App, "voters/volic2.DER"), "heslo");
+            XElement vote = XElement.Load(Path.Combine(election.App, "temp/lastSentVote.xml"));
+            Assert.Equal(app["inputNIH"].Text, vote.Element("randomVoteIdentifier").Value);
+            Assert.Equal("103", vote.Element("temporaryTOSSCertificateSerialNumber").Value);
+            Assert.True(app["buttonSendVote"].Visible);
+            Assert.Empty(app.Messages);
+        }
+    }
+
+    [Fact]
+    public void AWrongPasswordCreatesNoVoteAndGivesTheControlsBack()
+    {
+        using (var app = new VotingApp(election.App))
+        {
+            app.Click("button1");
+            app.Click("buttonCreateVote", Path.Combine(election.App, "voters/volic2.DER"), "zle");
+            Assert.Equal(new[] { "Chyba: Hlas nebol vytvorený. Zlé heslo?" }, app.Messages);
+            Assert.False(app["buttonSendVote"].Visible);
+            Assert.True(new[] { "buttonCreateVote", "button1", "inputNIH", "candidateListSelector" }.All(name => app[name].Enabled));
+        }
+    }
+
+    [Fact]
+    public void ASentVoteIsSavedBySisAndItsReceiptByTheApplication()
+    {
+        string saved = election.Vote("volic1", 2);
+        XElement receipt = XElement.Load(election.LastEvote);
+        Assert.Equal(election.Nihs.Last(), Encoding.ASCII.GetString(Convert.FromBase64String(receipt.Element("signatureNIH").Element("nihData").Value)));
+        Assert.Equal(receipt.Element("timestamp").ToString(), XElement.Load(saved).Element("timestamp").ToString());
+    }
+}
