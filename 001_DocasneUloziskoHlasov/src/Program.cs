@@ -558,6 +558,7 @@ namespace DocasneUloziskoHlasov
                     for (int i = 0; i < tempSubmissionDirFileCount2; i++)
                     {
                         string randomFile = getRandomFile(tempSubmissionDir, ".xml");
+                        XDocument.Load(randomFile).XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Save(randomFile);
 
                         File.SetCreationTimeUtc(randomFile, t);
                         File.SetLastAccessTimeUtc(randomFile, t);
