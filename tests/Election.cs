@@ -56,7 +56,7 @@ public class CastVotes : Election
 {
     public readonly List<string> Votes = new List<string>();
 
-    readonly string kept = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "security-" + Guid.NewGuid().ToString("N"))).FullName;
+    readonly string kept = Directory.CreateDirectory(Path.Combine(Programs.Temp, Guid.NewGuid().ToString("N"))).FullName;
 
     public CastVotes()
     {

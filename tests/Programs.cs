@@ -13,6 +13,13 @@ using Xunit;
 public static class Programs
 {
     public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+    public static readonly string Temp = Path.Combine(Path.GetTempPath(), "security-tests-" + Process.GetCurrentProcess().Id);
+
+    static Programs()
+    {
+        foreach (string earlier in Directory.GetDirectories(Path.GetTempPath(), "security-tests-*"))
+            Directory.Delete(earlier, true);
+    }
 
     static string FindRoot(string dir)
     {
@@ -24,7 +31,7 @@ public static class Programs
     // a copy of a folder of the repository (without obj/) in a new temporary folder
     public static string Copy(string folder)
     {
-        string target = Path.Combine(Path.GetTempPath(), "security-" + Guid.NewGuid().ToString("N"), folder);
+        string target = Path.Combine(Temp, Guid.NewGuid().ToString("N"), folder);
         string source = Path.Combine(Root, folder);
         Directory.CreateDirectory(target);
         foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))

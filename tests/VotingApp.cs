@@ -13,12 +13,18 @@ public class VotingApp : IDisposable
     public readonly List<string> Messages = new List<string>();
     readonly Queue<string> answers = new Queue<string>();
     readonly Timer timer = new Timer { Interval = 100 };
+    Form answered;
+    static bool fileDialogInAFolder;
 
     public VotingApp(string folder)
     {
         Environment.CurrentDirectory = folder;
         timer.Tick += Answer;
         timer.Start();
+        // Mono's file dialog opens in the folder it used last, and gets stuck when an earlier run deleted that folder
+        if (!fileDialogInAFolder)
+            using (var dialog = new OpenFileDialog { InitialDirectory = folder })
+                fileDialogInAFolder = dialog.ShowDialog() == DialogResult.Cancel;
         Form = new Form1();
         Form.Show();
     }
@@ -34,20 +40,24 @@ public class VotingApp : IDisposable
 
     void Answer(object sender, EventArgs e)
     {
-        foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible && f.DialogResult == DialogResult.None).ToList())
+        Form[] dialogs = Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible && f.DialogResult == DialogResult.None).ToArray();
+        Form box = dialogs.LastOrDefault(f => f.GetType().Name == "MessageBoxForm");
+        if (box != null)
         {
-            if (dialog.GetType().Name == "MessageBoxForm")
-            {
-                Messages.Add((string)dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog));
-                dialog.DialogResult = DialogResult.OK;
-            }
-            else if (answers.Count == 0)
-                dialog.DialogResult = DialogResult.Cancel;
+            Messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+            box.DialogResult = DialogResult.OK;
+        }
+        else if (dialogs.Length > 0 && dialogs[0] != answered)
+        {
+            answered = dialogs[0];
+            if (answers.Count == 0)
+                answered.DialogResult = DialogResult.Cancel;
             else
             {
-                Control box = dialog.Controls.Cast<Control>().Last(c => c.GetType() == typeof(TextBox) || c.GetType() == typeof(ComboBox));
-                box.Text = answers.Dequeue();
-                (dialog.AcceptButton ?? dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save")).PerformClick();
+                // the password box, or a file dialog's file name box
+                answered.Controls.Cast<Control>().Last(c => c.GetType() == typeof(TextBox) || c.GetType() == typeof(ComboBox)).Text = answers.Dequeue();
+                IButtonControl ok = answered.AcceptButton ?? answered.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save");
+                answered.BeginInvoke((Action)ok.PerformClick);
             }
         }
     }
