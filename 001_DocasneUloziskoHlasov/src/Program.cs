@@ -563,6 +563,9 @@ namespace DocasneUloziskoHlasov
                         File.SetCreationTimeUtc(randomFile, t);
                         File.SetLastAccessTimeUtc(randomFile, t);
                         File.SetLastWriteTimeUtc(randomFile, t);
+                        //preskocit mena, ktore uz obsadili hlasy odmietnute pri zmene certifikatu
+                        while (File.Exists(invalidVotesDir + (invalidVoteDirFileCount + i).ToString() + ".xml"))
+                            invalidVoteDirFileCount++;
                         File.Move(randomFile, invalidVotesDir + (invalidVoteDirFileCount + i).ToString() + ".xml");
                     }
 
