@@ -50,13 +50,15 @@ public class TemporaryStoreTests
     {
         string duh = Duh(cast, 0, 1, 2);
         Programs.Run(duh, "-z heslo");
+        // a vote that -z refused, under the name that -p would give first
+        File.Copy(cast.Votes[4], Path.Combine(duh, "InvalidVotesForTransfer/1.xml"));
         Programs.Run(duh, "-p");
 
         string[] valid = Programs.Files(Path.Combine(duh, "VotesForTransfer"));
         Assert.Equal(2, valid.Length);
         string ballot = Encoding.ASCII.GetString(Convert.FromBase64String(XElement.Load(valid[0]).Value));
         Assert.Equal("voteBallotFirstEnvelope", XElement.Parse(ballot).Name);
-        Assert.Single(Names(Path.Combine(duh, "InvalidVotesForTransfer")));
+        Assert.Equal(2, Names(Path.Combine(duh, "InvalidVotesForTransfer")).Length);
         Assert.Empty(Directory.GetFiles(Path.Combine(duh, "VotesStorage")));
     }
 
