@@ -1,5 +1,6 @@
 // Stand-in for OpenSSL.NET's RSA (OpenSSL.NET is not served here): key parts and OAEP encryption through BouncyCastle.
 using OpenSSL.Core;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -25,15 +26,18 @@ namespace OpenSSL.Crypto
 
         public byte[] PublicEncrypt(byte[] data, Padding padding)
         {
-            OaepEncoding oaep = new OaepEncoding(new RsaEngine());
-            oaep.Init(true, publicKey);
-            return oaep.ProcessBlock(data, 0, data.Length);
+            return Oaep(true, publicKey, data);
         }
 
         public byte[] PrivateDecrypt(byte[] data, Padding padding)
         {
+            return Oaep(false, privateKey, data);
+        }
+
+        private static byte[] Oaep(bool encrypt, ICipherParameters key, byte[] data)
+        {
             OaepEncoding oaep = new OaepEncoding(new RsaEngine());
-            oaep.Init(false, privateKey);
+            oaep.Init(encrypt, key);
             return oaep.ProcessBlock(data, 0, data.Length);
         }
     }
