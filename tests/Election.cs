@@ -26,7 +26,7 @@ public class Election : IDisposable
     }
 
     // the .evote file that the application saved for the last vote
-    public string LastEvote { get { return Path.Combine(App, "temp", Nihs.Count + ".evote"); } }
+    public string LastEvote { get; private set; }
 
     // votes in the application for the candidate at that index as the voter voters/<voter>.DER;
     // gives back the vote as SiS saved it
@@ -37,7 +37,8 @@ public class Election : IDisposable
             ((ComboBox)app["candidateListSelector"]).SelectedIndex = candidate;
             app.Click("button1");
             app.Click("buttonCreateVote", Path.Combine(App, "voters", voter + ".DER"), "heslo");
-            app.Click("buttonSendVote", Path.Combine(App, "temp", Nihs.Count + 1 + ".evote"));
+            LastEvote = Path.Combine(App, "temp", Nihs.Count + ".evote");
+            app.Click("buttonSendVote", LastEvote);
             Assert.StartsWith("NIH: " + app["inputNIH"].Text + "\nTS S/N: ", app.Messages[0]);
             Nihs.Add(app["inputNIH"].Text);
         }
