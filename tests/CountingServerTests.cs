@@ -27,12 +27,12 @@ public class CountingServerTests
         return scs;
     }
 
-    // volic1's first vote and volic2's vote are counted; the NIHs of all three are listed
+    // volic1's newest vote and volic2's vote are counted; the NIHs of all three are listed
     void AssertCounted(string scs)
     {
         string[] results = File.ReadAllLines(Path.Combine(scs, "vysledky.txt"));
         Assert.StartsWith("Vysledky volieb zo dna ", results[0]);
-        Assert.Equal(new[] { "Neplatnych hlasov: 0", "Jana Kovacova: 1", "Peter Horvath: 1", "Martin Novak: 0" }, results.Skip(1));
+        Assert.Equal(new[] { "Neplatnych hlasov: 0", "Jana Kovacova: 0", "Peter Horvath: 1", "Martin Novak: 1" }, results.Skip(1));
         string[] nihs = cast.Nihs.Take(3).ToArray();
         Array.Sort(nihs);
         string[] list = File.ReadAllLines(Path.Combine(scs, "spracovaneNIH.txt"));

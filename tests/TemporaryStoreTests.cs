@@ -34,6 +34,7 @@ public class TemporaryStoreTests
     {
         string duh = Duh(cast, 0, 1, 2, 3);
         File.WriteAllText(Path.Combine(duh, "IncomingVotes/9.xml"), File.ReadAllText(cast.Votes[1]).Replace(">103<", ">999<"));
+        File.WriteAllText(Path.Combine(duh, "IncomingVotes/8.xml"), "<vote />");
         Programs.Run(duh, "-z heslo");
 
         Assert.Equal(new[] { "1001.tsl", "1002.tsl" }, Names(Path.Combine(duh, "VotesStorage"), "*.tsl"));
@@ -41,7 +42,7 @@ public class TemporaryStoreTests
         Assert.Equal(3, Names(Path.Combine(duh, "VotesStorage")).Length);
         Assert.Equal("voteBallotSecondEnvelope", XElement.Load(Programs.Files(Path.Combine(duh, "VotesStorage"))[0]).Name);
         Assert.Equal(new[] { "3.xml" }, Names(Path.Combine(duh, "IncomingVotes")));
-        Assert.Equal(new[] { "9.xml" }, Names(Path.Combine(duh, "InvalidVotesForTransfer")));
+        Assert.Equal(new[] { "8.xml", "9.xml" }, Names(Path.Combine(duh, "InvalidVotesForTransfer")));
         Assert.Contains("<totalSisCertificateNumber>2</totalSisCertificateNumber>", File.ReadAllText(Path.Combine(duh, "duhConfig.xml")));
     }
 
@@ -50,6 +51,10 @@ public class TemporaryStoreTests
     {
         string duh = Duh(cast, 0, 1, 2);
         Programs.Run(duh, "-z heslo");
+        // volic2's next vote, in the next round with DUH's next certificate
+        File.Copy(cast.Votes[3], Path.Combine(duh, "IncomingVotes/3.xml"));
+        Programs.Run(duh, "-z heslo");
+        Assert.Equal(4, Names(Path.Combine(duh, "VotesStorage")).Length);
         // a vote that -z refused, under the name that -p would give first
         File.Copy(cast.Votes[4], Path.Combine(duh, "InvalidVotesForTransfer/1.xml"));
         Programs.Run(duh, "-p");
@@ -58,7 +63,7 @@ public class TemporaryStoreTests
         Assert.Equal(2, valid.Length);
         string ballot = Encoding.ASCII.GetString(Convert.FromBase64String(XElement.Load(valid[0]).Value));
         Assert.Equal("voteBallotFirstEnvelope", XElement.Parse(ballot).Name);
-        Assert.Equal(2, Names(Path.Combine(duh, "InvalidVotesForTransfer")).Length);
+        Assert.Equal(3, Names(Path.Combine(duh, "InvalidVotesForTransfer")).Length);
         Assert.Empty(Directory.GetFiles(Path.Combine(duh, "VotesStorage")));
     }
 
@@ -91,6 +96,7 @@ public class TemporaryStoreTests
         string serialNumber = XElement.Load(cast.Votes[3]).Element("timestamp").Element("serialNumber").Value;
         Assert.StartsWith(serialNumber + " ", File.ReadAllText(Path.Combine(duh, "VotesForTransfer/falseVotesTimestampList.toss")));
         Assert.Empty(Names(Path.Combine(duh, "VotesStorage")));
+        Assert.Equal(new[] { "3.xml" }, Names(Path.Combine(duh, "InvalidVotesForTransfer")));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using Org.BouncyCastle.Security;
@@ -65,7 +66,7 @@ namespace DocasneUloziskoHlasov
             try
             {
                 string temp = opensslInt.Replace(":", "");
-                temp = temp.Replace("\\s+", "");
+                temp = Regex.Replace(temp, "\\s+", "");
                 return new BigInteger(temp, 16);
             }
             catch
@@ -348,7 +349,10 @@ namespace DocasneUloziskoHlasov
                         {
                             decryptedVote = XDocument.Parse(File.ReadAllText(randomFilePath));
                             if (!Validate_XML(decryptedVote, voteInputSchema))
+                            {
+                                File.Move(randomFilePath, "InvalidVotesForTransfer/" + Path.GetFileName(randomFilePath));
                                 continue;
+                            }
 
                             vote3SNStr = decryptedVote.XPathSelectElement("/voteBallotThirdEnvelope/temporaryTOSSCertificateSerialNumber").Value;
                         }
@@ -370,6 +374,7 @@ namespace DocasneUloziskoHlasov
                                     string vote2rejectedFileName = "VotesForTransfer/falseVotesTimestampList.toss";
                                     File.AppendAllText(vote2rejectedFileName, (timeStamp.XPathSelectElement("//serialNumber").Value + " " +
                                                         timeStamp.XPathSelectElement("//dataHash").Value + " " + timeStamp.XPathSelectElement("//dateTime").Value + "\n"));
+                                    File.Move(randomFilePath, "InvalidVotesForTransfer/" + Path.GetFileName(randomFilePath));
                                     continue;
                                 }
 
@@ -385,17 +390,21 @@ namespace DocasneUloziskoHlasov
 
 
                                     string voteBallotFileName = "VotesStorage/" + cisloVolicaSn + ".tsl";
+                                    //preskocit mena, ktore uz obsadili hlasy z predchadzajucich kol
+                                    int storedVoteNumber = i;
+                                    while (File.Exists("VotesStorage/" + storedVoteNumber.ToString() + ".xml"))
+                                        storedVoteNumber++;
 
-                                    File.AppendAllText(voteBallotFileName, (Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Value)))) + " " + timestampSerialNumber + " " + i.ToString() + "\n");
+                                    File.AppendAllText(voteBallotFileName, (Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Value)))) + " " + timestampSerialNumber + " " + storedVoteNumber.ToString() + "\n");
 
                                     // ulozim 2. obalku s casovou peciatkou a presuniem 3. obalku
-                                    string fullDecryptedVoteFileName = "VotesStorage/" + i.ToString() + ".xml";
+                                    string fullDecryptedVoteFileName = "VotesStorage/" + storedVoteNumber.ToString() + ".xml";
                                     decryptedVote.Save(fullDecryptedVoteFileName);
                                     File.Delete(randomFilePath);
                                 }
                                 else
                                 {
-                                    string fullNoStampVoteFileName = "InvalidVotesForTransfer/" + i.ToString() + ".xml";
+                                    string fullNoStampVoteFileName = "InvalidVotesForTransfer/" + Path.GetFileName(randomFilePath);
                                     decryptedVote.Save(fullNoStampVoteFileName);
                                     File.Delete(randomFilePath);
                                 }
@@ -414,6 +423,7 @@ namespace DocasneUloziskoHlasov
                         }
                         catch
                         {
+                            Console.WriteLine("Chyba: Hlas " + Path.GetFileName(randomFilePath) + " nebolo mozne spracovat");
                         }
                     }
 
@@ -475,11 +485,11 @@ namespace DocasneUloziskoHlasov
                             //najnovsi podpisany hlas od jedneho volica
                             string tempHash = "";
                             string currentHash = "";
-                            int prevFileSN = Int32.MaxValue;
+                            int prevFileSN = -1;
                             int fileSN = -1;
                             int prevFileID = -1;
                             int fileID = -1; 
-                            int finalFileSN = Int32.MaxValue;
+                            int finalFileSN = -1;
                             int finalFileID = -1;
 
 
@@ -501,16 +511,16 @@ namespace DocasneUloziskoHlasov
                                 else
                                 {
                                     if (prevFileSN > finalFileSN)
-                                        continue;
-
-                                    finalFileSN = prevFileSN;
-                                    finalFileID = prevFileID;
+                                    {
+                                        finalFileSN = prevFileSN;
+                                        finalFileID = prevFileID;
+                                    }
                                     prevFileSN = fileSN;
                                     prevFileID = fileID;
                                 }
                             }
 
-                            if (prevFileSN <= finalFileSN)
+                            if (prevFileSN > finalFileSN)
                             {
                                 finalFileSN = prevFileSN;
                                 finalFileID = prevFileID;
