@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -53,7 +54,7 @@ namespace PoskytovatelCasovejPeciatky
             try
             {
                 string temp = opensslInt.Replace(":", "");
-                temp = temp.Replace(@"\s+", "");
+                temp = Regex.Replace(temp, @"\s+", "");
                 return new BigInteger(temp, 16);
             }
             catch
@@ -211,6 +212,12 @@ namespace PoskytovatelCasovejPeciatky
             bool errorInDatabaseOperation;
 			StreamReader sr = null; // Serova cislo
 			FileStream fs = null; // Serove cislo
+            if (!System.IO.File.Exists("maxSavedSerialNum.toss"))
+            	{
+                Console.WriteLine(DateTime.Now.ToString() + " Chyba: Subor maxSavedSerialNum.toss neexistuje");
+                tcpClient.Close();
+                return;
+            	}
             do
                 {
                 errorInDatabaseOperation = false;
@@ -225,7 +232,18 @@ namespace PoskytovatelCasovejPeciatky
                 }
                 } while (errorInDatabaseOperation); // Cakat kym sa zmen serove cislo akceptovatelnym sposobom dostupne na zapis do databazy
 
-			long serialNumber = long.Parse(sr.ReadLine()) + 1; // Zvysenie serioveho cisla a jeho ulozenie do databazy
+			long serialNumber;
+            try
+            	{
+                serialNumber = long.Parse(sr.ReadLine()) + 1; // Zvysenie serioveho cisla a jeho ulozenie do databazy
+            	}
+            catch
+            	{
+                Console.WriteLine(DateTime.Now.ToString() + " Chyba: Subor maxSavedSerialNum.toss je poskodeny");
+                fs.Close();
+                tcpClient.Close();
+                return;
+            	}
             StreamWriter sw;
             try
 				{
@@ -236,6 +254,8 @@ namespace PoskytovatelCasovejPeciatky
             catch
             	{
                  Console.WriteLine(DateTime.Now.ToString() + " Chyba: Chyba spojenia so Sietovym serverom (SiS)");
+                fs.Close();
+                tcpClient.Close();
                 return;
             	}
             sw.Close();
@@ -255,13 +275,19 @@ namespace PoskytovatelCasovejPeciatky
 			Buffer.BlockCopy(cert, 0, dataForSign, serialNumberData.Length + data.Length + timeStampData.Length, cert.Length);
 
             // Podpis casovej peciatky
+            byte[] signature = timestampSign(dataForSign, this.timestampCertPrivateKey.GetRSA());
+            if (signature == null)
+            	{
+                tcpClient.Close();
+                return;
+            	}
             XDocument timestamp = new XDocument(
                      new XElement("timestamp",
                             new XElement("serialNumber", Encoding.ASCII.GetString(serialNumberData)),
                             new XElement("dataHash", Convert.ToBase64String(data)), // Data zo siete su uz hash dalsi v poradi
                             new XElement("dateTime", Encoding.ASCII.GetString(timeStampData)),
                             new XElement("certificate", Convert.ToBase64String(this.timestampCert.DER)),
-                            new XElement("signature", Convert.ToBase64String(timestampSign(dataForSign, this.timestampCertPrivateKey.GetRSA())))
+                            new XElement("signature", Convert.ToBase64String(signature))
                             ));
             string timestampPrintEncoded = timestamp.ToString();
             receiveConnectionResponsePhase(clientStream, Encoding.ASCII.GetBytes(timestampPrintEncoded));
