@@ -54,6 +54,11 @@ namespace SietovyServer
 				bool lp = false;
 				StreamReader reader = null;
 				FileStream highest_vote_id_file = null;
+				if(!File.Exists("Data/maxSavedVotes.toss"))
+				{
+					Console.WriteLine("Chyba: subor maxSavedVotes.toss neexistuje");
+					return;
+				}
 				do
 				{
 					lp = false;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
@@ -112,7 +113,7 @@ namespace SietovyServer
 			try
 			{
 				string hexs = opensslInt.Replace(":","");
-				hexs = hexs.Replace("\\s+","");	
+				hexs = Regex.Replace(hexs, "\\s+","");	
 				return new BigInteger(hexs,16);
 			}
 			catch
@@ -407,6 +408,12 @@ namespace SietovyServer
 			bool lp = false;
 			StreamReader reader = null;
 			FileStream highest_id_file = null;
+			if(!File.Exists("Data/maxSavedVotes.toss"))
+			{
+				Console.WriteLine(DateTime.Now.ToString() + " Chyba: Subor maxSavedVotes.toss je nedostupny");
+				tcpClient.Close();
+				return;
+			}
 			do
 			{
 				lp = false;
@@ -429,6 +436,7 @@ namespace SietovyServer
 			catch
 			{
 				Console.WriteLine(DateTime.Now.ToString() + " Chyba: Subor maxSavedVotes.toss je poskodeny");
+				highest_id_file.Close();
 				tcpClient.Close();
 				return;
 			}
@@ -443,6 +451,7 @@ namespace SietovyServer
 			catch
 			{
 				Console.WriteLine(DateTime.Now.ToString() + " Chyba: Subor maxSavedVotes.toss je nedostupny");
+				highest_id_file.Close();
 				tcpClient.Close();
 				return;
 			}
