@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -32,7 +33,7 @@ namespace TimeStampServer
         public static BigInteger opensslBigToBigInteger(String opensslInt)
         {
             String hexOpensslNum = opensslInt.Replace(":", "");
-            hexOpensslNum = hexOpensslNum.Replace("\\s+", "");
+            hexOpensslNum = Regex.Replace(hexOpensslNum, "\\s+", "");
             BigInteger bigger = new BigInteger(hexOpensslNum, 16);
             return bigger;
         }
@@ -134,6 +135,12 @@ namespace TimeStampServer
 
                 FileStream fs = null;
 
+                if (!File.Exists("maxSavedSerialNum.toss"))
+                {
+                    Console.WriteLine("TOSS - maxSavedSerialNum.toss not found");
+                    tcpClient.Close();
+                    return;
+                }
                 do
                 {
                     error = false;
