@@ -50,8 +50,17 @@ public class CountingServerTests
     public void AWrongPasswordStopsItBeforeAnyCount()
     {
         string scs = Programs.Copy("003_ScitaciServer");
-        Programs.Run(scs, "-s zle");
+        Assert.Contains("Chyba: Poskodeny alebo neexistujuci sukromny kluc (alebo heslo)", Programs.Run(scs, "-s zle"));
         Assert.False(File.Exists(Path.Combine(scs, "vysledky.txt")));
+    }
+
+    [Fact]
+    public void WithoutVotesEveryCandidateHasNone()
+    {
+        string scs = Programs.Copy("003_ScitaciServer");
+        Programs.Run(scs, "-s heslo");
+        Assert.Equal(new[] { "Neplatnych hlasov: 0", "Jana Kovacova: 0", "Peter Horvath: 0", "Martin Novak: 0" },
+            File.ReadAllLines(Path.Combine(scs, "vysledky.txt")).Skip(1));
     }
 
     [Fact]

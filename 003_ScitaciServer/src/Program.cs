@@ -166,7 +166,16 @@ namespace ScitaciServer
                         else
                         {
                             // nacitanie elektronickeho certifikatu
-                            CryptoKey cert = CryptoKey.FromPrivateKey(BIO.File(evotingCert, "r"), evotingCertPass);
+                            CryptoKey cert;
+                            try
+                            {
+                                cert = CryptoKey.FromPrivateKey(BIO.File(evotingCert, "r"), evotingCertPass);
+                            }
+                            catch (Exception)
+                            {
+                                Console.WriteLine("Chyba: Poskodeny alebo neexistujuci sukromny kluc (alebo heslo) pre elektronicke volby");
+                                return;
+                            }
 
                             // nacitanie suborov s hlasmi
                             DirectoryInfo directory = new DirectoryInfo(votesDir);
@@ -206,6 +215,7 @@ namespace ScitaciServer
                                     int choice = int.Parse(xVote.XPathSelectElement("/voteBallot/selectedChoice/index").Value);
 
                                     if (!(choice >= candidatesCount)) votes[choice]++;
+                                    else votes[0]++;
                                     File.AppendAllText(processedNIHFile, xVote.XPathSelectElement("/voteBallot/randomVoteIdentifier").Value + "\n");
                                 }
                                 catch
@@ -246,7 +256,7 @@ namespace ScitaciServer
 
                             }
 
-                            String[] unique = File.ReadAllLines(processedNIHFile);
+                            String[] unique = File.Exists(processedNIHFile) ? File.ReadAllLines(processedNIHFile) : new String[0];
                             Array.Sort(unique);
                             File.Delete(processedNIHFile);
                             String current = "";
