@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using OpenSSL.Core;
+using OpenSSL.Crypto;
 using Xunit;
 
 public class VotingApplicationTests : IClassFixture<Election>
@@ -61,6 +63,15 @@ public class VotingApplicationTests : IClassFixture<Election>
         }
     }
 
+    // opens an envelope as DUH and the counting server do, with the key of that file
+    static XElement Open(XElement envelope, string keyFile)
+    {
+        byte[] keyAndIV = CryptoKey.FromPrivateKey(BIO.File(Path.Combine(Programs.Root, keyFile), "r"), "heslo").GetRSA()
+            .PrivateDecrypt(Convert.FromBase64String(envelope.Element("voteBallotEncryptionKey").Value), RSA.Padding.OAEP);
+        return XElement.Parse(Encoding.UTF8.GetString(new CipherContext(Cipher.AES_256_CBC).Decrypt(
+            Convert.FromBase64String(envelope.Element("voteBallotEncrypted").Value), keyAndIV.Skip(8).ToArray(), keyAndIV.Take(8).ToArray())));
+    }
+
     [Fact]
     public void AVoteIsCreatedInItsThirdEnvelope()
     {
@@ -73,6 +84,9 @@ public class VotingApplicationTests : IClassFixture<Election>
             Assert.Equal("103", vote.Element("temporaryTOSSCertificateSerialNumber").Value);
             Assert.True(app["buttonSendVote"].Visible);
             Assert.Empty(app.Messages);
+            // the blank vote's ballot, inside the second and the first envelope
+            string first = Encoding.ASCII.GetString(Convert.FromBase64String(Open(vote, "001_DocasneUloziskoHlasov/Certs/3.pem").Element("voteBallot").Value));
+            Assert.Equal("Prázdny hlas", Open(XElement.Parse(first), "003_ScitaciServer/evotingKey.pem").Element("selectedChoice").Element("name").Value);
         }
     }
 
@@ -86,6 +100,32 @@ public class VotingApplicationTests : IClassFixture<Election>
             Assert.Equal(new[] { "Chyba: Hlas nebol vytvorený. Zlé heslo?" }, app.Messages);
             Assert.False(app["buttonSendVote"].Visible);
             Assert.True(new[] { "buttonCreateVote", "button1", "inputNIH", "candidateListSelector" }.All(name => app[name].Enabled));
+        }
+    }
+
+    [Fact]
+    public void AVoteThatSisDidNotTakeIsSentAgainWithItsNih()
+    {
+        string app = Programs.Copy("006_VolebnaAplikacia"), sis = Programs.Copy("004_SietovyServer");
+        foreach (string config in new[] { Path.Combine(app, "vaConfig.xml"), Path.Combine(sis, "sisConfig.xml") })
+            File.WriteAllText(config, File.ReadAllText(config).Replace(">7777<", ">7779<"));
+        using (var va = new VotingApp(app))
+        {
+            va.Click("button1");
+            va.Click("buttonCreateVote", Path.Combine(app, "voters/volic1.DER"), "heslo");
+            va.Click("buttonSendVote");
+            Assert.Equal(new[] { "Chyba: Volebný server nie je dostupný." }, va.Messages);
+            var server = Programs.Start(sis, "-s heslo");
+            try
+            {
+                Programs.WaitForPort(7779);
+                va.Click("buttonSendVote", Path.Combine(app, "temp/receipt.evote"));
+                Assert.StartsWith("NIH: " + va["inputNIH"].Text + "\nTS S/N: ", va.Messages[1]);
+            }
+            finally
+            {
+                Programs.Stop(new[] { server });
+            }
         }
     }
 

@@ -74,7 +74,7 @@ namespace ScitaciServer
             byte[] key1 = new byte[256];
             Buffer.BlockCopy(data1, 8, key1, 0, 256);
             byte[] clearText = ctx.Decrypt(data, key1, salt);
-            XDocument clearVote = LoadSafe(XmlReader.Create(new StringReader(Encoding.ASCII.GetString(clearText)), safeXmlSettings));
+            XDocument clearVote = LoadSafe(XmlReader.Create(new StringReader(Encoding.UTF8.GetString(clearText)), safeXmlSettings));
             return clearVote;
         }
 

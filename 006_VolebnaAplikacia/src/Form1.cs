@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -152,6 +153,7 @@ namespace VolebnaAplikacia
             {
                 MessageBox.Show("Chyba: Publikačný server nie je dostupný.", "Chyba");
                 Application.Exit();
+                return;
             }
             if (Validate_XML_File(candidatesListFileName,candidatesListSchemaFile))
             {
@@ -220,7 +222,7 @@ namespace VolebnaAplikacia
             SecureRandom.GetInstance("SHA1PRNG").NextBytes(initVector);
 
             
-            ASCIIEncoding encoding = new ASCIIEncoding();
+            Encoding encoding = Encoding.UTF8;
 
             byte[] aesKeyAndIV = new byte[initVector.Length + aesKey.Length];
 
@@ -438,7 +440,7 @@ namespace VolebnaAplikacia
         {
             try {
             string hex = opensslInt.Replace(":", "");
-            hex = hex.Replace(@"\s+", "");
+            hex = Regex.Replace(hex, @"\s+", "");
             return new BigInteger(hex, 16);
             } catch (Exception e)
             {
@@ -512,8 +514,17 @@ namespace VolebnaAplikacia
             // generate blind signature
             byte[] blindNihSignature = signer.GenerateSignature();
 
-            vote.XPathSelectElement("/voteBallotThirdEnvelope/randomVoteIdentifier").Value = Convert.ToBase64String(blindNihSignature);
-            Socket clientSocket = sendConnectionSendPhase(temporaryOnlineStorageServerAddress,temporaryOnlineStorageServerPort, Encoding.ASCII.GetBytes(vote.ToString()));
+            //NIH v hlase ostava pre dalsie odoslanie, posiela sa kopia so zaslepenym NIH
+            XDocument blindedVote = new XDocument(vote);
+            blindedVote.XPathSelectElement("/voteBallotThirdEnvelope/randomVoteIdentifier").Value = Convert.ToBase64String(blindNihSignature);
+            Socket clientSocket;
+            try {
+            clientSocket = sendConnectionSendPhase(temporaryOnlineStorageServerAddress,temporaryOnlineStorageServerPort, Encoding.ASCII.GetBytes(blindedVote.ToString()));
+            } catch (SocketException)
+            {
+                MessageBox.Show("Chyba: Volebný server nie je dostupný.", "Chyba");
+                return;
+            }
             byte[] resxml = sendConnectionResponsePhase(clientSocket);
             XDocument doc;
             try {
