@@ -89,18 +89,18 @@ namespace DocasneUloziskoHlasov
                 CipherContext ctxAes = new CipherContext(Cipher.AES_256_CBC);
 
                 byte[] initVector = new byte[8];
-                Buffer.BlockCopy(decKeyWithInitVector, 0, initVector, 0, 8);
+                Buffer.BlockCopy(decKeyWithInitVector, 0, initVector, 0, initVector.Length);
                 byte[] decKey = new byte[256];
-                Buffer.BlockCopy(decKeyWithInitVector, 8, decKey, 0, 256);
+                Buffer.BlockCopy(decKeyWithInitVector, initVector.Length, decKey, 0, decKey.Length);
 
                 byte[] decryptedVote = ctxAes.Decrypt(votersInputData, decKey, initVector);
 
-                XDocument cipheredVote = XDocument.Parse(Encoding.ASCII.GetString(decryptedVote));
-                if (!Validate_XML(cipheredVote, voteDecryptedSchema))
+                XDocument decipheredVote = XDocument.Parse(Encoding.ASCII.GetString(decryptedVote));
+                if (!Validate_XML(decipheredVote, voteDecryptedSchema))
                     return null;
 
-                cipheredVote.Root.LastNode.AddAfterSelf(vote.XPathSelectElement("/voteBallotThirdEnvelope/timestamp"));
-                return cipheredVote;
+                decipheredVote.Root.LastNode.AddAfterSelf(vote.XPathSelectElement("/voteBallotThirdEnvelope/timestamp"));
+                return decipheredVote;
             }
             catch
             {
@@ -215,7 +215,7 @@ namespace DocasneUloziskoHlasov
         //vrati true, ak je validovaney subor vo formate xml a splna danu schemu
         public static bool Validate_XML(XDocument validated_xml, XDocument xsd_schema)
         {
-            Boolean return_var = true;
+            Boolean isValid = true;
             try
             {
                 XmlSchemaSet sc = new XmlSchemaSet();
@@ -224,9 +224,9 @@ namespace DocasneUloziskoHlasov
             }
             catch
             {
-                return_var = false;
+                isValid = false;
             }
-            return return_var;
+            return isValid;
         }
 
         static void Main(string[] args)
@@ -382,10 +382,10 @@ namespace DocasneUloziskoHlasov
                                 {
                                     string timestampSerialNumber = decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/timestamp/serialNumber").Value;
 
-                                    byte[] certerino = Convert.FromBase64String(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voterSignCertificate").Value);
-                                    BIO certerinoBIO = BIO.MemoryBuffer();
-                                    certerinoBIO.Write(certerino);
-                                    X509Certificate cert = X509Certificate.FromDER(certerinoBIO);
+                                    byte[] voterCertificate = Convert.FromBase64String(decryptedVote.XPathSelectElement("/voteBallotSecondEnvelope/voterSignCertificate").Value);
+                                    BIO voterCertificateBIO = BIO.MemoryBuffer();
+                                    voterCertificateBIO.Write(voterCertificate);
+                                    X509Certificate cert = X509Certificate.FromDER(voterCertificateBIO);
                                     string cisloVolicaSn = cert.SerialNumber.ToString();
 
 
@@ -430,9 +430,9 @@ namespace DocasneUloziskoHlasov
 
                     try
                     {
-                        XDocument xmlElTmp = XDocument.Load(configFile);
-                        xmlElTmp.XPathSelectElement("/duhConfig/totalSisCertificateNumber").Value = (totalSisCertificateNumber - 1).ToString();
-                        xmlElTmp.Save(configFile);
+                        XDocument duhConfigXMLDoc = XDocument.Load(configFile);
+                        duhConfigXMLDoc.XPathSelectElement("/duhConfig/totalSisCertificateNumber").Value = (totalSisCertificateNumber - 1).ToString();
+                        duhConfigXMLDoc.Save(configFile);
                     }
                     catch
                     {
@@ -525,16 +525,16 @@ namespace DocasneUloziskoHlasov
                                 finalFileSN = prevFileSN;
                                 finalFileID = prevFileID;
                             }
-                            string currentVoteSCSFule = tempSubmissionDir + finalFileID.ToString() + ".xml";
+                            string currentVoteSCSFile = tempSubmissionDir + finalFileID.ToString() + ".xml";
 
                             try
                             {
-                                XDocument finaleVote = XDocument.Load(currentVoteSCSFule);
-                                if (!Validate_XML(finaleVote, voteDecryptedWithTimeStampSchema))
+                                XDocument finalVote = XDocument.Load(currentVoteSCSFile);
+                                if (!Validate_XML(finalVote, voteDecryptedWithTimeStampSchema))
                                     continue;
 
-                                finaleVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Save((validVotesDir + i.ToString() + ".xml"));
-                                File.Delete(tempSubmissionDir + finalFileID.ToString() + ".xml");
+                                finalVote.XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Save(validVotesDir + i.ToString() + ".xml");
+                                File.Delete(currentVoteSCSFile);
                             }
                             catch
                             {
@@ -562,10 +562,9 @@ namespace DocasneUloziskoHlasov
                     DirectoryInfo invalidVoteDirInfo = new DirectoryInfo(invalidVotesDir);
                     int invalidVoteDirFileCount = invalidVoteDirInfo.GetFileSystemInfos("*.xml").Length;
 
-                    DirectoryInfo tempSubmissionDirInfo2 = new DirectoryInfo(tempSubmissionDir);
-                    int tempSubmissionDirFileCount2 = tempSubmissionDirInfo2.GetFileSystemInfos("*.xml").Length;
+                    int remainingVotesCount = tempSubmissionDirInfo.GetFileSystemInfos("*.xml").Length;
 
-                    for (int i = 0; i < tempSubmissionDirFileCount2; i++)
+                    for (int i = 0; i < remainingVotesCount; i++)
                     {
                         string randomFile = getRandomFile(tempSubmissionDir, ".xml");
                         XDocument.Load(randomFile).XPathSelectElement("/voteBallotSecondEnvelope/voteBallot").Save(randomFile);
