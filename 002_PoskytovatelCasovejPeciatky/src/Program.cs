@@ -30,7 +30,7 @@ namespace PoskytovatelCasovejPeciatky
             }
             else
             {
-                Server server = new Server(args[1]);
+                new Server(args[1]);
             }
         }
     }
@@ -65,7 +65,7 @@ namespace PoskytovatelCasovejPeciatky
         private byte[] timestampSign(byte[] subject, RSA rsa)
 
         {
-            RsaEngine e = new RsaEngine();
+            RsaEngine engine = new RsaEngine();
             try
             {
                 // Vytvorenie nastaveni na sifrovanie a desifrovanie 
@@ -73,11 +73,11 @@ namespace PoskytovatelCasovejPeciatky
                     opensslBigToBigInteger(rsa.PublicModulus.ToString()), // Pouzitie rozsirujuce triedy opensslBigToBigInteger na prevod OpenSSL BIGNUM na .NET bezpecny BigInteger
                     opensslBigToBigInteger(rsa.PrivateExponent.ToString()));
                 // Priprava Pss Signer s RSA a SHA512
-                PssSigner p_e = new PssSigner(e, new Sha512Digest());
+                PssSigner signer = new PssSigner(engine, new Sha512Digest());
                
-                p_e.Init(true, rsaKeyParameters);
-                p_e.BlockUpdate(subject, 0, subject.Length);
-              return(p_e.GenerateSignature());
+                signer.Init(true, rsaKeyParameters);
+                signer.BlockUpdate(subject, 0, subject.Length);
+              return signer.GenerateSignature();
             }
             catch
             {
@@ -156,7 +156,7 @@ namespace PoskytovatelCasovejPeciatky
             try
             	{
                 //blocks until a client sends a message
-                bytesRead = clientStream.Read(receivedDataBlock, 0, 1024); 
+                bytesRead = clientStream.Read(receivedDataBlock, 0, receivedDataBlock.Length); 
                 tempReceivedData = new byte[receivedData.Length + bytesRead];
                 Buffer.BlockCopy(receivedData, 0, tempReceivedData, 0, receivedData.Length);
                 Buffer.BlockCopy(receivedDataBlock, 0, tempReceivedData, receivedData.Length, bytesRead);
@@ -262,8 +262,7 @@ namespace PoskytovatelCasovejPeciatky
 
             // Tvorba casovej peciatky ako takej
 
-			Encoding ascii = Encoding.ASCII; // Priprava byte[] pola z casovej peciatky, serioveho cisla, hashu dat a certifikatu casovej peciatky 
-			byte[] timeStampData = ascii.GetBytes(DateTime.Now.ToUniversalTime().ToString()); // Tvorba z casovej peciatky ako takej
+			byte[] timeStampData = Encoding.ASCII.GetBytes(DateTime.Now.ToUniversalTime().ToString()); // Tvorba z casovej peciatky ako takej
 			byte[] serialNumberData = Encoding.ASCII.GetBytes(serialNumber.ToString()); // Priprava serioveho cisla casovej peciatky
 			byte[] cert = this.timestampCert.DER; // Certifikat casovej peciatky
 
@@ -286,11 +285,10 @@ namespace PoskytovatelCasovejPeciatky
                             new XElement("serialNumber", Encoding.ASCII.GetString(serialNumberData)),
                             new XElement("dataHash", Convert.ToBase64String(data)), // Data zo siete su uz hash dalsi v poradi
                             new XElement("dateTime", Encoding.ASCII.GetString(timeStampData)),
-                            new XElement("certificate", Convert.ToBase64String(this.timestampCert.DER)),
+                            new XElement("certificate", Convert.ToBase64String(cert)),
                             new XElement("signature", Convert.ToBase64String(signature))
                             ));
-            string timestampPrintEncoded = timestamp.ToString();
-            receiveConnectionResponsePhase(clientStream, Encoding.ASCII.GetBytes(timestampPrintEncoded));
+            receiveConnectionResponsePhase(clientStream, Encoding.ASCII.GetBytes(timestamp.ToString()));
 			}
 			tcpClient.Close();
 			}
