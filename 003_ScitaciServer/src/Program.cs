@@ -67,20 +67,18 @@ namespace ScitaciServer
             byte[] key = Convert.FromBase64String(vote.XPathSelectElement("/voteBallotFirstEnvelope/voteBallotEncryptionKey").Value);
 
             OpenSSL.Crypto.RSA rsa = cert.GetRSA();
-            byte[] data1 = rsa.PrivateDecrypt(key, OpenSSL.Crypto.RSA.Padding.OAEP);
+            byte[] decKeyWithInitVector = rsa.PrivateDecrypt(key, OpenSSL.Crypto.RSA.Padding.OAEP);
             CipherContext ctx = new CipherContext(Cipher.AES_256_CBC);
-            byte[] salt = new byte[8];
-            Buffer.BlockCopy(data1, 0, salt, 0, 8);
-            byte[] key1 = new byte[256];
-            Buffer.BlockCopy(data1, 8, key1, 0, 256);
-            byte[] clearText = ctx.Decrypt(data, key1, salt);
-            XDocument clearVote = LoadSafe(XmlReader.Create(new StringReader(Encoding.UTF8.GetString(clearText)), safeXmlSettings));
-            return clearVote;
+            byte[] initVector = new byte[8];
+            Buffer.BlockCopy(decKeyWithInitVector, 0, initVector, 0, initVector.Length);
+            byte[] decKey = new byte[256];
+            Buffer.BlockCopy(decKeyWithInitVector, initVector.Length, decKey, 0, decKey.Length);
+            byte[] clearText = ctx.Decrypt(data, decKey, initVector);
+            return LoadSafe(XmlReader.Create(new StringReader(Encoding.UTF8.GetString(clearText)), safeXmlSettings));
         }
 
 
-        static 
-    void Main(string[] args)
+        static void Main(string[] args)
         {
             Console.WriteLine("Scitaci server (ScS)");
 
@@ -182,7 +180,7 @@ namespace ScitaciServer
                             FileInfo[] voteFiles = directory.GetFiles("*.xml");
 
                             //inicializacia hlasov
-                            int candidatesCount = Convert.ToInt32((candidateList.XPathEvaluate("count(/candidateList/candidate)")))+1;
+                            int candidatesCount = Convert.ToInt32(candidateList.XPathEvaluate("count(/candidateList/candidate)"))+1;
                             int[] votes = new int[candidatesCount];
                             for (int i = 0; i < candidatesCount; i++)
                             {
@@ -224,11 +222,11 @@ namespace ScitaciServer
                                 }
 
                             }
-                            DirectoryInfo directory2 = new DirectoryInfo(invalidVotesDir);
-                            FileInfo[] voteFiles2 = directory2.GetFiles("*.xml");
+                            DirectoryInfo invalidVotesDirectory = new DirectoryInfo(invalidVotesDir);
+                            FileInfo[] invalidVoteFiles = invalidVotesDirectory.GetFiles("*.xml");
 
                             // naskenovanie neplatnych nihov
-                            foreach (FileInfo file in voteFiles2)
+                            foreach (FileInfo file in invalidVoteFiles)
                             {
 
                                 try
@@ -256,16 +254,16 @@ namespace ScitaciServer
 
                             }
 
-                            String[] unique = File.Exists(processedNIHFile) ? File.ReadAllLines(processedNIHFile) : new String[0];
-                            Array.Sort(unique);
+                            String[] processedNIHs = File.Exists(processedNIHFile) ? File.ReadAllLines(processedNIHFile) : new String[0];
+                            Array.Sort(processedNIHs);
                             File.Delete(processedNIHFile);
                             String current = "";
-                            foreach (String un in unique)
+                            foreach (String nih in processedNIHs)
                             {
-                                if (current != un)
+                                if (current != nih)
                                 {
-                                    File.AppendAllText(processedNIHFile, un + "\n");
-                                    current = un;
+                                    File.AppendAllText(processedNIHFile, nih + "\n");
+                                    current = nih;
                                 }
                             }
                             File.AppendAllText(processedNIHFile, "Zoznam spracovanych NIH zo dna " + date + ".\n");
