@@ -39,7 +39,7 @@ namespace SietovyServer
 			{
 				if(args.Length == 2)
 				{
-					var s = new Server(args[1]);
+					new Server(args[1]);
 				}
 				else
 				{
@@ -51,7 +51,7 @@ namespace SietovyServer
 			}
 			else if(args[0] == "--zmenit-certifikat" || args[0] == "-z")
 			{
-				bool lp = false;
+				bool fileInUse = false;
 				StreamReader reader = null;
 				FileStream highest_vote_id_file = null;
 				if(!File.Exists("Data/maxSavedVotes.toss"))
@@ -61,7 +61,7 @@ namespace SietovyServer
 				}
 				do
 				{
-					lp = false;
+					fileInUse = false;
 					try
 					{
 						highest_vote_id_file = File.Open("Data/maxSavedVotes.toss", FileMode.Open, FileAccess.Read, FileShare.None);
@@ -69,9 +69,9 @@ namespace SietovyServer
 					}
 					catch
 					{
-						lp = true;
+						fileInUse = true;
 					}
-				}while(lp);
+				}while(fileInUse);
 				
 				int request_vote_id_max;
 				try
@@ -86,13 +86,13 @@ namespace SietovyServer
 				}
 				reader.Close();
 				FileStream lowest_vote_id_file;
-				StreamReader svi_reader;
+				StreamReader lowest_vote_id_reader;
 				int request_vote_id_min;
 				try
 				{
 					lowest_vote_id_file = File.Open("Data/minSavedVotes.toss", FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-					svi_reader = new StreamReader(lowest_vote_id_file);
-					request_vote_id_min = int.Parse(svi_reader.ReadLine());
+					lowest_vote_id_reader = new StreamReader(lowest_vote_id_file);
+					request_vote_id_min = int.Parse(lowest_vote_id_reader.ReadLine());
 				}
 				catch
 				{
@@ -100,34 +100,34 @@ namespace SietovyServer
 					reader.Close();
 					return;
 				}
-				var write_sviv = new StreamWriter(lowest_vote_id_file);
+				var lowest_vote_id_writer = new StreamWriter(lowest_vote_id_file);
 				try
 				{
 					lowest_vote_id_file.SetLength(0);
-					write_sviv.Write(request_vote_id_max);
+					lowest_vote_id_writer.Write(request_vote_id_max);
 				}
 				catch
 				{
 					Console.WriteLine("Chyba: subor minSavedVotes.toss je chraneny proti zapisu");
-					write_sviv.Close();
+					lowest_vote_id_writer.Close();
 					return;
 				}
-				write_sviv.Close();
-				string old_name;
+				lowest_vote_id_writer.Close();
+				string new_name;
 				var date = DateTime.UtcNow;
 				for(int i=request_vote_id_min;i<request_vote_id_max;i++)
 				{
-					old_name = "votesForTransfer/" + i.ToString() + ".xml";
+					new_name = "votesForTransfer/" + i.ToString() + ".xml";
 					try
 					{
-						File.Move(getRandomFile("votes"), old_name);
-						File.SetCreationTimeUtc(old_name, date);
-						File.SetLastAccessTimeUtc(old_name, date);
-						File.SetLastWriteTimeUtc(old_name, date);
+						File.Move(getRandomFile("votes"), new_name);
+						File.SetCreationTimeUtc(new_name, date);
+						File.SetLastAccessTimeUtc(new_name, date);
+						File.SetLastWriteTimeUtc(new_name, date);
 					}
 					catch
 					{
-						Console.WriteLine("Upozornenie: subor " + old_name + " neexistuje");
+						Console.WriteLine("Upozornenie: subor " + new_name + " neexistuje");
 					}
 					
 				}

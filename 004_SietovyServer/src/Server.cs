@@ -95,17 +95,14 @@ namespace SietovyServer
 				return null;
 			}
 			
-			XDocument the_time_stamp;
 			try
 			{
-				the_time_stamp = XDocument.Parse(Encoding.ASCII.GetString(responseData));
+				return XDocument.Parse(Encoding.ASCII.GetString(responseData));
 			}
 			catch
 			{
 				return null;
 			}
-
-			return the_time_stamp;				
 		}
 		
 		public static BigInteger opensslBigToBigInteger(string opensslInt)
@@ -122,21 +119,19 @@ namespace SietovyServer
 			}
 		}
 		
-		byte[] MyBCSign(byte[] subject)
+		byte[] BlindSign(byte[] subject)
 		{
-		RsaEngine e = new RsaEngine();
-		byte[] ret;
+		RsaEngine engine = new RsaEngine();
 			try
 			{
-				e.Init(true,blindSignKey);
-				ret = e.ProcessBlock(subject,0,subject.Length);
+				engine.Init(true,blindSignKey);
+				return engine.ProcessBlock(subject,0,subject.Length);
 			}
 			catch
 			{
 				Console.WriteLine(DateTime.Now.ToString() + " Chyba: Podpis NIH nie je mozne vytvorit");
 				return null;
 			}
-			return ret;
 		}
 		
 		private XElement SignNIH(string nih)
@@ -144,13 +139,12 @@ namespace SietovyServer
 			try
 			{
 				var nihData = Convert.FromBase64String(nih);
-				var NIHSignature = MyBCSign(nihData);
+				var nihSignature = BlindSign(nihData);
 				
-				XElement NIHsign = new XElement("signatureNIH",
+				return new XElement("signatureNIH",
 					new XElement("nihData",Convert.ToBase64String(nihData)),
 					new XElement("tossSignCertificate",Convert.ToBase64String(blindSignatureCertificate.DER)),
-					new XElement("nihSignature", Convert.ToBase64String(NIHSignature)));
-				return NIHsign;
+					new XElement("nihSignature", Convert.ToBase64String(nihSignature)));
 			}
 			catch
 			{
@@ -246,7 +240,7 @@ namespace SietovyServer
 		private byte[] receiveConnectionReceivePhase(NetworkStream clientStream)
 		{
 			byte[] data = new byte[0];
-			byte[] tempData = new byte[1024];
+			byte[] dataBlock = new byte[1024];
 			while (true)
 			{
 				byte[] tmpData;
@@ -254,11 +248,11 @@ namespace SietovyServer
 				try
 				{
 					//blocks until a client sends a message
-					numberOfBytesRead = clientStream.Read(tempData, 0, 1024);
+					numberOfBytesRead = clientStream.Read(dataBlock, 0, dataBlock.Length);
 
 					tmpData = new byte[data.Length + numberOfBytesRead];
 					Buffer.BlockCopy(data,0,tmpData, 0, data.Length);
-					Buffer.BlockCopy(tempData, 0, tmpData, data.Length, numberOfBytesRead);
+					Buffer.BlockCopy(dataBlock, 0, tmpData, data.Length, numberOfBytesRead);
 					data = tmpData;
 				}
 				catch
@@ -283,10 +277,10 @@ namespace SietovyServer
 			clientStream.Write(data, 0, data.Length);
 		}
 		
-		private Socket sendConnectionSendPhase(IPAddress ip_adress, int port, byte[] sendData)
+		private Socket sendConnectionSendPhase(IPAddress ip_address, int port, byte[] sendData)
 		{
     		Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-    		sender.Connect(ip_adress, port);
+    		sender.Connect(ip_address, port);
 			sender.Send(sendData);
 			sender.Shutdown(SocketShutdown.Send);
 			return sender;
@@ -324,10 +318,10 @@ namespace SietovyServer
 		
 		private void HandleClientComm(object client)
 		{
-		XDocument xmlServerPrivateKey;
+		XDocument voteInputSchema;
 			try
 			{
-				xmlServerPrivateKey = XDocument.Load(voteInputSchemaFile);
+				voteInputSchema = XDocument.Load(voteInputSchemaFile);
 			}
 			catch
 			{
@@ -335,10 +329,10 @@ namespace SietovyServer
 				return;
 			}
 			
-		XDocument xsdRawVote;	
+		XDocument timestampSchema;	
 			try
 			{
-				xsdRawVote = XDocument.Load(timestampSchemaFile);
+				timestampSchema = XDocument.Load(timestampSchemaFile);
 			}
 			catch
 			{
@@ -368,11 +362,10 @@ namespace SietovyServer
 				return;
 			}
 			
-		XDocument clientVoteFormat;
+		XDocument clientVote;
 			try
 			{
-				var secondWrap_stringReader = new StringReader(UnescapeXML(Encoding.ASCII.GetString(voteInput)));
-				clientVoteFormat = XDocument.Load(secondWrap_stringReader);
+				clientVote = XDocument.Load(new StringReader(UnescapeXML(Encoding.ASCII.GetString(voteInput))));
 			}
 			catch
 			{
@@ -380,14 +373,14 @@ namespace SietovyServer
 				return;
 			}	
 			
-			if(!Validate_XML(clientVoteFormat,xmlServerPrivateKey))
+			if(!Validate_XML(clientVote,voteInputSchema))
 			{
 				tcpClient.Close();
 				return;
 			}
 			
-		XElement nih = clientVoteFormat.XPathSelectElement("//randomVoteIdentifier");
-			clientVoteFormat.XPathSelectElement("//randomVoteIdentifier").Remove();
+		XElement nih = clientVote.XPathSelectElement("//randomVoteIdentifier");
+			nih.Remove();
 			nih = SignNIH(nih.Value);
 			
 			if(nih == null)
@@ -396,16 +389,16 @@ namespace SietovyServer
 				return;
 			}			
 			
-		XDocument tossResponse_vote = GetTimeStamp(clientVoteFormat);
-			if(!Validate_XML(tossResponse_vote,xsdRawVote))
+		XDocument timestamp = GetTimeStamp(clientVote);
+			if(!Validate_XML(timestamp,timestampSchema))
 			{
 				tcpClient.Close();
 				return;
 			}
 			
-		XDocument serverResponses = new XDocument(new XElement("voteResponse", tossResponse_vote.Root, nih));
+		XDocument serverResponse = new XDocument(new XElement("voteResponse", timestamp.Root, nih));
 			
-			bool lp = false;
+			bool fileInUse = false;
 			StreamReader reader = null;
 			FileStream highest_id_file = null;
 			if(!File.Exists("Data/maxSavedVotes.toss"))
@@ -416,7 +409,7 @@ namespace SietovyServer
 			}
 			do
 			{
-				lp = false;
+				fileInUse = false;
 				try
 				{
 					highest_id_file = File.Open("Data/maxSavedVotes.toss", FileMode.Open, FileAccess.ReadWrite, FileShare.None);
@@ -424,9 +417,9 @@ namespace SietovyServer
 				}
 				catch
 				{
-					lp = true;
+					fileInUse = true;
 				}
-			}while(lp);
+			}while(fileInUse);
 			
 			int newVoteId;
 			try
@@ -456,11 +449,11 @@ namespace SietovyServer
 				return;
 			}
 						
-			clientVoteFormat.Root.LastNode.AddAfterSelf(tossResponse_vote.Root);
+			clientVote.Root.LastNode.AddAfterSelf(timestamp.Root);
 			
 			try
 			{
-				clientVoteFormat.Save("votes/" + newVoteId.ToString() + ".xml");
+				clientVote.Save("votes/" + newVoteId.ToString() + ".xml");
 			}
 			catch
 			{
@@ -471,7 +464,7 @@ namespace SietovyServer
 			
 			try
 			{
-				receiveConnectionResponsePhase(clientStream, Encoding.ASCII.GetBytes(serverResponses.ToString()));
+				receiveConnectionResponsePhase(clientStream, Encoding.ASCII.GetBytes(serverResponse.ToString()));
 			}
 			catch
 			{
