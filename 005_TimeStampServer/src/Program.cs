@@ -5,7 +5,7 @@ namespace TimeStampServer
         static void Main(string[] args)
         {
 
-            Server server = new Server();
+            new Server();
 
         }
     }

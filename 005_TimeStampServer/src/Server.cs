@@ -34,8 +34,7 @@ namespace TimeStampServer
         {
             String hexOpensslNum = opensslInt.Replace(":", "");
             hexOpensslNum = Regex.Replace(hexOpensslNum, "\\s+", "");
-            BigInteger bigger = new BigInteger(hexOpensslNum, 16);
-            return bigger;
+            return new BigInteger(hexOpensslNum, 16);
         }
 
         private byte[] timestampSign(byte[] subject, OpenSSL.Crypto.RSA rsa)
@@ -84,17 +83,17 @@ namespace TimeStampServer
         {
 
             byte[] receivedData = new byte[0];
-            byte[] packetReceive = new byte[1024];
-            int packetNum = 0;
+            byte[] receivedDataBlock = new byte[1024];
+            int bytesRead = 0;
 
             while (true)
             {
                 try
                 {
-                    packetNum = clientStream.Read(packetReceive, 0, 1024);
-                    byte[] tempDataArray = new byte[receivedData.Length + packetNum];
+                    bytesRead = clientStream.Read(receivedDataBlock, 0, receivedDataBlock.Length);
+                    byte[] tempDataArray = new byte[receivedData.Length + bytesRead];
                     Buffer.BlockCopy(receivedData, 0, tempDataArray, 0, receivedData.Length);
-                    Buffer.BlockCopy(packetReceive, 0, tempDataArray, receivedData.Length, packetNum);
+                    Buffer.BlockCopy(receivedDataBlock, 0, tempDataArray, receivedData.Length, bytesRead);
                     receivedData = tempDataArray;
                 }
                 catch
@@ -103,7 +102,7 @@ namespace TimeStampServer
                     receivedData = null;
                     break;
                 }
-                if (packetNum == 0)
+                if (bytesRead == 0)
                 {
                     Console.WriteLine("Voting Application - disconnected/waiting for response");
                     break;
@@ -170,13 +169,13 @@ namespace TimeStampServer
                 byte[] publicCert = timestampCert.DER;
 
                 //signing
-                byte[] signingGuide = new byte[receivedData.Length + date.Length + publicCert.Length + serialNum.Length];
+                byte[] dataForSign = new byte[receivedData.Length + date.Length + publicCert.Length + serialNum.Length];
 
 
-                Buffer.BlockCopy(serialNum, 0, signingGuide, 0, serialNum.Length);
-                Buffer.BlockCopy(receivedData, 0, signingGuide, serialNum.Length, receivedData.Length);
-                Buffer.BlockCopy(date, 0, signingGuide, serialNum.Length + receivedData.Length, date.Length);
-                Buffer.BlockCopy(publicCert, 0, signingGuide, serialNum.Length + receivedData.Length + date.Length, publicCert.Length);
+                Buffer.BlockCopy(serialNum, 0, dataForSign, 0, serialNum.Length);
+                Buffer.BlockCopy(receivedData, 0, dataForSign, serialNum.Length, receivedData.Length);
+                Buffer.BlockCopy(date, 0, dataForSign, serialNum.Length + receivedData.Length, date.Length);
+                Buffer.BlockCopy(publicCert, 0, dataForSign, serialNum.Length + receivedData.Length + date.Length, publicCert.Length);
 
                 XDocument xDocument = new XDocument();
 
@@ -184,14 +183,13 @@ namespace TimeStampServer
                    new XElement("serialNumber", System.Text.Encoding.ASCII.GetString(serialNum)),
                    new XElement("dataHash", Convert.ToBase64String(receivedData)),
                    new XElement("dateTime", System.Text.Encoding.ASCII.GetString(date)),
-                   new XElement("certificate", Convert.ToBase64String(timestampCert.DER)),
-                   new XElement("signature", Convert.ToBase64String(timestampSign(signingGuide, timestampCertPrivateKey.GetRSA())))
+                   new XElement("certificate", Convert.ToBase64String(publicCert)),
+                   new XElement("signature", Convert.ToBase64String(timestampSign(dataForSign, timestampCertPrivateKey.GetRSA())))
                    );
 
                 xDocument.AddFirst(root);
-                string sendDataWrongForm = xDocument.ToString();
 
-                receiveConnectionResponsePhase(clientStream, System.Text.Encoding.ASCII.GetBytes(sendDataWrongForm));
+                receiveConnectionResponsePhase(clientStream, System.Text.Encoding.ASCII.GetBytes(xDocument.ToString()));
                 Console.WriteLine("TOSS - TS sent and connection terminated.");
             }
 
