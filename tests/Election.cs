@@ -35,7 +35,7 @@ public class Election : IDisposable
         using (var app = new VotingApp(App))
         {
             ((ComboBox)app["candidateListSelector"]).SelectedIndex = candidate;
-            app.Click("button1");
+            app.Click("buttonGenerateNIH");
             app.Click("buttonCreateVote", Path.Combine(App, "voters", voter + ".DER"), "heslo");
             LastEvote = Path.Combine(App, "temp", Nihs.Count + ".evote");
             app.Click("buttonSendVote", LastEvote);

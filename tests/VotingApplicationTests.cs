@@ -53,7 +53,7 @@ public class VotingApplicationTests : IClassFixture<Election>
     {
         using (var app = new VotingApp(election.App))
         {
-            app.Click("button1");
+            app.Click("buttonGenerateNIH");
             Assert.Equal(20, app["inputNIH"].Text.Length);
             Assert.True(app["buttonCreateVote"].Visible);
             app["inputNIH"].Text = "1234567890123456789";
@@ -77,7 +77,7 @@ public class VotingApplicationTests : IClassFixture<Election>
     {
         using (var app = new VotingApp(election.App))
         {
-            app.Click("button1");
+            app.Click("buttonGenerateNIH");
             app.Click("buttonCreateVote", Path.Combine(election.App, "voters/volic2.DER"), "heslo");
             XElement vote = XElement.Load(Path.Combine(election.App, "temp/lastSentVote.xml"));
             Assert.Equal(app["inputNIH"].Text, vote.Element("randomVoteIdentifier").Value);
@@ -95,11 +95,11 @@ public class VotingApplicationTests : IClassFixture<Election>
     {
         using (var app = new VotingApp(election.App))
         {
-            app.Click("button1");
+            app.Click("buttonGenerateNIH");
             app.Click("buttonCreateVote", Path.Combine(election.App, "voters/volic2.DER"), "zle");
             Assert.Equal(new[] { "Chyba: Hlas nebol vytvorený. Zlé heslo?" }, app.Messages);
             Assert.False(app["buttonSendVote"].Visible);
-            Assert.True(new[] { "buttonCreateVote", "button1", "inputNIH", "candidateListSelector" }.All(name => app[name].Enabled));
+            Assert.True(new[] { "buttonCreateVote", "buttonGenerateNIH", "inputNIH", "candidateListSelector" }.All(name => app[name].Enabled));
         }
     }
 
@@ -111,7 +111,7 @@ public class VotingApplicationTests : IClassFixture<Election>
             File.WriteAllText(config, File.ReadAllText(config).Replace(">7777<", ">7779<"));
         using (var va = new VotingApp(app))
         {
-            va.Click("button1");
+            va.Click("buttonGenerateNIH");
             va.Click("buttonCreateVote", Path.Combine(app, "voters/volic1.DER"), "heslo");
             va.Click("buttonSendVote");
             Assert.Equal(new[] { "Chyba: Volebný server nie je dostupný." }, va.Messages);

@@ -13,7 +13,7 @@ namespace VolebnaAplikacia
         private System.Windows.Forms.Button buttonCreateVote;
         private System.Windows.Forms.TextBox inputNIH;
         private System.Windows.Forms.Label label1;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button buttonGenerateNIH;
         private System.Windows.Forms.Label label2;
         private System.Windows.Forms.Button buttonSendVote;
         private System.Windows.Forms.RichTextBox richTextBox1;
@@ -22,7 +22,7 @@ namespace VolebnaAplikacia
         private System.Windows.Forms.OpenFileDialog openFileDialog3;
         private System.Windows.Forms.OpenFileDialog openFileDialog4;
 
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button buttonResendVote;
         private System.Windows.Forms.SaveFileDialog saveFileDialog1;
 
         
@@ -55,7 +55,7 @@ namespace VolebnaAplikacia
             this.buttonCreateVote = new System.Windows.Forms.Button();
             this.inputNIH = new System.Windows.Forms.TextBox();
             this.label1 = new System.Windows.Forms.Label();
-            this.button1 = new System.Windows.Forms.Button();
+            this.buttonGenerateNIH = new System.Windows.Forms.Button();
             this.label2 = new System.Windows.Forms.Label();
             this.buttonSendVote = new System.Windows.Forms.Button();
             this.richTextBox1 = new System.Windows.Forms.RichTextBox();
@@ -63,7 +63,7 @@ namespace VolebnaAplikacia
             this.openFileDialog2 = new System.Windows.Forms.OpenFileDialog();
             this.openFileDialog3 = new System.Windows.Forms.OpenFileDialog();
             this.openFileDialog4 = new System.Windows.Forms.OpenFileDialog();
-            this.button2 = new System.Windows.Forms.Button();
+            this.buttonResendVote = new System.Windows.Forms.Button();
             this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
             this.SuspendLayout();
             // 
@@ -130,15 +130,15 @@ namespace VolebnaAplikacia
             this.label1.TabIndex = 6;
             this.label1.Text = "NIH";
             // 
-            // button1
+            // buttonGenerateNIH
             // 
-            this.button1.Location = new System.Drawing.Point(265, 33);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(75, 23);
-            this.button1.TabIndex = 7;
-            this.button1.Text = "Generuj NIH";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.generateNIH_Click);
+            this.buttonGenerateNIH.Location = new System.Drawing.Point(265, 33);
+            this.buttonGenerateNIH.Name = "buttonGenerateNIH";
+            this.buttonGenerateNIH.Size = new System.Drawing.Size(75, 23);
+            this.buttonGenerateNIH.TabIndex = 7;
+            this.buttonGenerateNIH.Text = "Generuj NIH";
+            this.buttonGenerateNIH.UseVisualStyleBackColor = true;
+            this.buttonGenerateNIH.Click += new System.EventHandler(this.generateNIH_Click);
             // 
             // label2
             // 
@@ -190,28 +190,28 @@ namespace VolebnaAplikacia
             // 
             this.openFileDialog4.FileName = "openFileDialog4";
             // 
-            // button2
+            // buttonResendVote
             // 
-            this.button2.Location = new System.Drawing.Point(307, 88);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(111, 23);
-            this.button2.TabIndex = 12;
-            this.button2.Text = "Resend last vote";
-            this.button2.UseVisualStyleBackColor = true;
-            this.button2.Visible = false;
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.buttonResendVote.Location = new System.Drawing.Point(307, 88);
+            this.buttonResendVote.Name = "buttonResendVote";
+            this.buttonResendVote.Size = new System.Drawing.Size(111, 23);
+            this.buttonResendVote.TabIndex = 12;
+            this.buttonResendVote.Text = "Resend last vote";
+            this.buttonResendVote.UseVisualStyleBackColor = true;
+            this.buttonResendVote.Visible = false;
+            this.buttonResendVote.Click += new System.EventHandler(this.buttonResendVote_Click);
             // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(345, 86);
-            this.Controls.Add(this.button2);
+            this.Controls.Add(this.buttonResendVote);
             this.Controls.Add(this.label3);
             this.Controls.Add(this.richTextBox1);
             this.Controls.Add(this.buttonSendVote);
             this.Controls.Add(this.label2);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.buttonGenerateNIH);
             this.Controls.Add(this.label1);
             this.Controls.Add(this.inputNIH);
             this.Controls.Add(this.buttonCreateVote);

@@ -121,8 +121,8 @@ namespace VolebnaAplikacia
         {
             if (candidatesList != null)
             {
-                XPathNavigator candidaesNavigator = candidatesList.CreateNavigator();
-                XPathNodeIterator candidateNamesIterator = candidaesNavigator.Select("candidateList/candidate");
+                XPathNavigator candidatesNavigator = candidatesList.CreateNavigator();
+                XPathNodeIterator candidateNamesIterator = candidatesNavigator.Select("candidateList/candidate");
                 candidateListSelector.Items.Add("Prázdny hlas");
                 while (candidateNamesIterator.MoveNext())
                 {
@@ -230,13 +230,13 @@ namespace VolebnaAplikacia
                 0    /*Source Index*/, 
                 aesKeyAndIV /*Dest*/, 
                 0   /*Dest Index*/,
-                8/*Count*/ );
+                initVector.Length/*Count*/ );
 
             Buffer.BlockCopy(aesKey /*Source*/, 
                  0    /*Source Index*/, 
                  aesKeyAndIV /*Dest*/, 
-                 8  /*Dest Index*/,
-                 256/*Count*/ );
+                 initVector.Length  /*Dest Index*/,
+                 aesKey.Length/*Count*/ );
 
             //Build first envelope
             XName rootXmlTag = "voteBallotFirstEnvelope";
@@ -266,8 +266,7 @@ namespace VolebnaAplikacia
             PssSigner signer = new PssSigner(engine, new Sha512Digest());
             signer.Init(true, key);
             signer.BlockUpdate(subject, 0, subject.Length);
-            byte[] signature = signer.GenerateSignature();
-                return signature; 
+                return signer.GenerateSignature();
             } catch {
                 return null;
             }
@@ -322,13 +321,13 @@ namespace VolebnaAplikacia
                 0    /*Source Index*/, 
                 aesKeyAndIV /*Dest*/, 
                 0   /*Dest Index*/,
-                8/*Count*/ );
+                initVector.Length/*Count*/ );
 
             Buffer.BlockCopy(aesKey /*Source*/, 
                  0    /*Source Index*/, 
                  aesKeyAndIV /*Dest*/, 
-                 8  /*Dest Index*/,
-                 256/*Count*/ );
+                 initVector.Length  /*Dest Index*/,
+                 aesKey.Length/*Count*/ );
 
             //Build third envelope
             XName rootXmlTag = "voteBallotThirdEnvelope";
@@ -355,7 +354,7 @@ namespace VolebnaAplikacia
         private void createVote_Click(object sender, EventArgs e)
         {
             buttonCreateVote.Enabled = false;
-            button1.Enabled = false;
+            buttonGenerateNIH.Enabled = false;
             inputNIH.Enabled = false;
             candidateListSelector.Enabled = false;
             //create vote ballot node
@@ -372,7 +371,7 @@ namespace VolebnaAplikacia
                 {
                     MessageBox.Show("Chyba: Publikačný server nie je dostupný. Hlas nebol vytvorený", "Chyba");
                     buttonCreateVote.Enabled = true;
-                    button1.Enabled = true;
+                    buttonGenerateNIH.Enabled = true;
                     inputNIH.Enabled = true;
                     candidateListSelector.Enabled = true;
                     return;
@@ -383,7 +382,7 @@ namespace VolebnaAplikacia
             {
                 MessageBox.Show("Chyba: Publikačný server nie je dostupný. Hlas nebol vytvorený", "Chyba");
                 buttonCreateVote.Enabled = true;
-                button1.Enabled = true;
+                buttonGenerateNIH.Enabled = true;
                 inputNIH.Enabled = true;
                 candidateListSelector.Enabled = true;
                 return;
@@ -423,13 +422,13 @@ namespace VolebnaAplikacia
                         vote.Save(outputVoteFileName);
                         buttonSendVote.Visible = true;
                         buttonCreateVote.Enabled = false;
-                        button1.Enabled = false;
+                        buttonGenerateNIH.Enabled = false;
                         inputNIH.Enabled = false;
                         candidateListSelector.Enabled = false;
                     }catch (Exception ex){
                         MessageBox.Show("Chyba: Hlas nebol vytvorený. Zlé heslo?", "Chyba");
                         buttonCreateVote.Enabled = true;
-                        button1.Enabled = true;
+                        buttonGenerateNIH.Enabled = true;
                         inputNIH.Enabled = true;
                         candidateListSelector.Enabled = true;
                     }
@@ -542,7 +541,7 @@ namespace VolebnaAplikacia
                     return;
                 }
                 //update docu
-            doc.XPathSelectElement("/voteResponse/signatureNIH/nihData").Value = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(nih));
+            doc.XPathSelectElement("/voteResponse/signatureNIH/nihData").Value = Convert.ToBase64String(bytes);
             byte[] blindSignedNihSig = Convert.FromBase64String(doc.XPathSelectElement("/voteResponse/signatureNIH/nihSignature").Value);
             engine.Init(false, blindKeyParameters);
             byte[] nihSig = engine.ProcessBlock(blindSignedNihSig, 0, blindSignedNihSig.Length);
@@ -570,10 +569,10 @@ namespace VolebnaAplikacia
         }
 
         //odosle data na ipadresa:port a vrati socket
-        private Socket sendConnectionSendPhase(IPAddress ip_adress, int port, byte[] sendData)
+        private Socket sendConnectionSendPhase(IPAddress ip_address, int port, byte[] sendData)
         {
             Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            clientSocket.Connect(ip_adress, port);
+            clientSocket.Connect(ip_address, port);
             clientSocket.Send(sendData);
             clientSocket.Shutdown(SocketShutdown.Send);
             return clientSocket;
@@ -608,7 +607,7 @@ namespace VolebnaAplikacia
             return accumulator;
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void buttonResendVote_Click(object sender, EventArgs e)
         {
             vote = XDocument.Load("temp/lastSentVote.xml");
             buttonSendVote_Click(sender, e);
